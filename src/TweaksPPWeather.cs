@@ -1,0 +1,295 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using Mafi.Unity.Weather;
+using UnityEngine;
+
+namespace TweaksPP
+{
+    // Weather rendering toggles: fog, clouds and rain.
+    internal static class TweaksPPWeather
+    {
+        private const string FEATURE_FOG    = "Tweaks++ fog disable / reduce";
+        private const string FEATURE_CLOUDS = "Tweaks++ disable clouds";
+        private const string FEATURE_RAIN   = "Tweaks++ disable rain";
+
+        // Stored weather controller instance; reused to re-apply state on demand.
+        private static object _weatherCtrl;
+        private static FieldInfo _fogControllerField;
+        private static FieldInfo _skyboxControllerField;
+        private static FieldInfo _currentWeatherField;
+        private static FieldInfo _weatherManagerField;
+        private static MethodInfo _setFogIntensity;
+        private static MethodInfo _setFogColor;
+        private static MethodInfo _setCloudsEnabled;
+        private static MethodInfo _setRainIntensity;
+
+        public static void Apply(Harmony harmony)
+        {
+            try
+            {
+                // Intercept SetFogIntensity / SetFogDensity on FogController
+                // and scale or zero the value passed in.
+                Type fogCtrlType = TweaksReflection.GetTypeOrWarn(
+                    "Mafi.Unity.Weather.FogController, Mafi.Unity", FEATURE_FOG);
+                if (fogCtrlType != null)
+                {
+                    MethodInfo setFogIntensity = TweaksReflection.GetMethodOrWarn(
+                        fogCtrlType,
+                        "SetFogIntensity",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        FEATURE_FOG,
+                        new Type[] { typeof(float) });
+                    if (setFogIntensity != null)
+                    {
+                        harmony.Patch(setFogIntensity,
+                            prefix: new HarmonyMethod(typeof(TweaksPPWeather), nameof(SetFogIntensity_Prefix)));
+                    }
+                    MethodInfo setFogDensity = TweaksReflection.GetMethodOrWarn(
+                        fogCtrlType,
+                        "SetFogDensity",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        FEATURE_FOG,
+                        new Type[] { typeof(float) });
+                    if (setFogDensity != null)
+                    {
+                        harmony.Patch(setFogDensity,
+                            prefix: new HarmonyMethod(typeof(TweaksPPWeather), nameof(SetFogDensity_Prefix)));
+                    }
+                }
+
+                // Clouds: intercept SkyboxController.SetCloudIntensity and
+                // UpdateSkyColor.
+                Type skyboxCtrlType = TweaksReflection.GetTypeOrWarn(
+                    "Mafi.Unity.Weather.SkyboxController, Mafi.Unity", FEATURE_CLOUDS);
+                if (skyboxCtrlType != null)
+                {
+                    MethodInfo setCloudIntensity = TweaksReflection.GetMethodOrWarn(
+                        skyboxCtrlType,
+                        "SetCloudIntensity",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        FEATURE_CLOUDS,
+                        new Type[] { typeof(float) });
+                    if (setCloudIntensity != null)
+                    {
+                        harmony.Patch(setCloudIntensity,
+                            prefix: new HarmonyMethod(typeof(TweaksPPWeather), nameof(SetCloudIntensity_Prefix)));
+                    }
+                    MethodInfo updateSkyColor = TweaksReflection.GetMethodOrWarn(
+                        skyboxCtrlType,
+                        "UpdateSkyColor",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        FEATURE_CLOUDS,
+                        new Type[] { typeof(Color), typeof(float) });
+                    if (updateSkyColor != null)
+                    {
+                        harmony.Patch(updateSkyColor,
+                            prefix: new HarmonyMethod(typeof(TweaksPPWeather), nameof(UpdateSkyColor_Prefix)));
+                    }
+                }
+
+                // Rain: prefix on WeatherController.setRainIntensity clears it to zero.
+                Type weatherCtrlType = TweaksReflection.GetTypeOrWarn(
+                    "Mafi.Unity.Weather.WeatherController, Mafi.Unity", FEATURE_RAIN);
+                if (weatherCtrlType != null)
+                {
+                    MethodInfo setRainIntensity = TweaksReflection.GetMethodOrWarn(
+                        weatherCtrlType,
+                        "setRainIntensity",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        FEATURE_RAIN,
+                        new Type[] { typeof(float) });
+                    if (setRainIntensity != null)
+                    {
+                        harmony.Patch(setRainIntensity,
+                            prefix: new HarmonyMethod(typeof(TweaksPPWeather), nameof(SetRainIntensity_Prefix)));
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Weather toggles are optional; we don't want missing types to break the mod.
+            }
+        }
+
+        // --- Instance reference capture + late-apply helpers -----------------
+
+        public static void RegisterWeatherController(object weatherCtrl)
+        {
+            if (weatherCtrl == null) return;
+            _weatherCtrl = weatherCtrl;
+            try
+            {
+                Type t = weatherCtrl.GetType();
+                _fogControllerField     = t.GetField("m_fogController",     BindingFlags.NonPublic | BindingFlags.Instance);
+                _skyboxControllerField  = t.GetField("m_skyboxController",  BindingFlags.NonPublic | BindingFlags.Instance);
+                _currentWeatherField    = t.GetField("m_currentWeather",    BindingFlags.NonPublic | BindingFlags.Instance);
+                _weatherManagerField    = t.GetField("m_weatherManager",    BindingFlags.NonPublic | BindingFlags.Instance);
+                _setRainIntensity        = t.GetMethod("setRainIntensity",   BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(float) }, null);
+                _setCloudsEnabled        = t.GetMethod("SetCloudsEnabled",   BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(bool) }, null);
+
+                // Cache inner-controller methods so the re-apply path can
+                // invoke them without walking Type each time.
+                object fogCtrl = _fogControllerField?.GetValue(weatherCtrl);
+                if (fogCtrl != null)
+                {
+                    _setFogIntensity = fogCtrl.GetType().GetMethod("SetFogIntensity",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(float) }, null);
+                    _setFogColor     = fogCtrl.GetType().GetMethod("SetFogColor",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(Color) }, null);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        // Re-push the weather controller's current state through the
+        // inner controllers using the cached refs. The prefixes apply the
+        // toggle overrides at set-time.
+        public static void RefreshNow()
+        {
+            if (_weatherCtrl == null) return;
+            try
+            {
+                // Re-apply the current weather's fog values — the prefixes
+                // will override the actual values.
+                object surface = _currentWeatherField?.GetValue(_weatherCtrl);
+                if (surface != null)
+                {
+                    FieldInfo graphicsField = surface.GetType().GetField("Graphics",
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                    object graphics = graphicsField?.GetValue(surface);
+                    if (graphics != null)
+                    {
+                        FieldInfo fogIntensityField = graphics.GetType().GetField("FogIntensity",
+                            BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                        FieldInfo fogColorField = graphics.GetType().GetField("FogColor",
+                            BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+
+                        object fogCtrl = _fogControllerField?.GetValue(_weatherCtrl);
+                        if (fogCtrl != null && fogIntensityField != null && _setFogIntensity != null)
+                        {
+                            float val = (float)fogIntensityField.GetValue(graphics);
+                            _setFogIntensity.Invoke(fogCtrl, new object[] { val });
+                        }
+                        if (fogCtrl != null && fogColorField != null && _setFogColor != null)
+                        {
+                            object fogColor = fogColorField.GetValue(graphics);
+                            MethodInfo asColor = fogColor.GetType().GetMethod("AsColor",
+                                BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                            if (asColor != null)
+                            {
+                                Color c = (Color)asColor.Invoke(fogColor, null);
+                                _setFogColor.Invoke(fogCtrl, new object[] { c });
+                            }
+                        }
+                    }
+                }
+
+                // Clouds: enable or disable the clouds according to the toggle.
+                _setCloudsEnabled?.Invoke(_weatherCtrl, new object[] { !TweaksPPManager.DisableCloudsEnabled });
+
+                // Rain: push current or zero rain intensity.
+                if (_setRainIntensity != null)
+                {
+                    if (TweaksPPManager.DisableRainEnabled)
+                    {
+                        _setRainIntensity.Invoke(_weatherCtrl, new object[] { 0f });
+                    }
+                    else
+                    {
+                        float rain;
+                        if (TryGetCurrentRainIntensity(out rain))
+                        {
+                            _setRainIntensity.Invoke(_weatherCtrl, new object[] { rain });
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Ignore failures in late weather refresh.
+            }
+        }
+
+        // --- Weather patch prefixes -------------------------------------------
+
+        public static bool SetFogIntensity_Prefix(ref float percent)
+        {
+            if (TweaksPPManager.DisableFogEnabled)
+            {
+                percent = 0f;
+            }
+            else if (TweaksPPManager.ReduceFogEnabled)
+            {
+                percent = percent * 0.5f;
+            }
+            return true;
+        }
+
+        public static bool SetFogDensity_Prefix(ref float density)
+        {
+            if (TweaksPPManager.DisableFogEnabled)
+            {
+                density = 0f;
+            }
+            else if (TweaksPPManager.ReduceFogEnabled)
+            {
+                density = density * 0.5f;
+            }
+            return true;
+        }
+
+        public static bool SetCloudIntensity_Prefix(ref float intensity)
+        {
+            if (TweaksPPManager.DisableCloudsEnabled)
+            {
+                intensity = 0f;
+            }
+            return true;
+        }
+
+        public static bool UpdateSkyColor_Prefix(Color color, ref float cloudIntensity)
+        {
+            if (TweaksPPManager.DisableCloudsEnabled)
+            {
+                cloudIntensity = 0f;
+            }
+            return true;
+        }
+
+        public static bool SetRainIntensity_Prefix(ref float rainIntensity)
+        {
+            if (TweaksPPManager.DisableRainEnabled)
+            {
+                rainIntensity = 0f;
+            }
+            return true;
+        }
+
+        private static bool TryGetCurrentRainIntensity(out float rain)
+        {
+            rain = 0f;
+            try
+            {
+                object weatherManager = _weatherManagerField?.GetValue(_weatherCtrl);
+                if (weatherManager == null) return false;
+                PropertyInfo rainProp = weatherManager.GetType().GetProperty("RainIntensity",
+                    BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (rainProp == null) return false;
+                object perf = rainProp.GetValue(weatherManager);
+                if (perf == null) return false;
+                MethodInfo toFloat = perf.GetType().GetMethod("ToFloat",
+                    BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (toFloat == null) return false;
+                rain = (float)toFloat.Invoke(perf, null);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}
