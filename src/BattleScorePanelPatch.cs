@@ -29,8 +29,6 @@ namespace TweaksPP
 
         public static void Apply(Harmony harmony)
         {
-            if (!TweaksPPManager.BattleScoreOnMapEnabled) return;
-
             Type panelType = TweaksReflection.GetTypeOrWarn(
                 "Mafi.Unity.Ui.World.WorldMapWindow+ShipStatusPanel, Mafi.Unity",
                 FEATURE);
@@ -54,6 +52,7 @@ namespace TweaksPP
         {
             try
             {
+                if (!TweaksPPManager.BattleScoreOnMapEnabled) return;
                 PanelWithHeader panel = __instance as PanelWithHeader;
                 if (panel == null || fleetManager == null) return;
 

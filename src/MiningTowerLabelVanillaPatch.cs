@@ -234,6 +234,7 @@ namespace TweaksPP
         // The floors keep scale and width positive: a scale setting of 0 becomes 0.01 and a width
         // of 0 becomes 0.05.
         float scale = Mathf.Max(0.01f, TweaksPPManager.MiningTowerLabelsScale);
+        float towerHeight = TweaksPPManager.MiningTowerLabelsTowerHeight;
         float areaHeight = TweaksPPManager.MiningTowerLabelsAreaHeight;
         float lineW = Mathf.Max(0.05f, TweaksPPManager.MiningTowerLabelsLineWidth);
         // An out-of-range index is clamped, so 9 selects index 6 (purple) and -1 selects index 0.
@@ -313,7 +314,7 @@ namespace TweaksPP
           ApplyPanelScale(panel, effScale);
 
           // Area height: adjust AreaCenterWorld that the world box reads each frame in renderUpdate.
-          AdjustAreaCenter(__instance, data, 0f, areaHeight);
+          AdjustAreaCenter(__instance, data, towerHeight, areaHeight);
         }
       }
       catch (System.Exception) { }

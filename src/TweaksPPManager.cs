@@ -1359,6 +1359,20 @@ namespace TweaksPP
         /// </summary>
         public void SetProductsManager(IProductsManager pm) => _productsManager = pm;
 
+        /// <summary>
+        /// Hands the game's primary shipyard to the preload manager once there is one (or a new one
+        /// after a load), then reconciles so held cargo and deliveries resume.
+        /// </summary>
+        public void CapturePrimaryShipyard()
+        {
+            foreach (var sy in _entitiesManager.GetAllEntitiesOfType<Mafi.Core.Buildings.Shipyard.Shipyard>())
+            {
+                if (!sy.IsPrimary() || sy == ShipyardPreloadManager.PrimaryShipyard) continue;
+                ShipyardPreloadManager.CapturePrimaryShipyard(sy);
+                ShipyardPreloadManager.Reconcile(sy);
+            }
+        }
+
         /// <summary>Lazily constructs the window on first open. Idempotent — re-opens reuse the same instance.
         /// No-op if the WorldMapManager hasn't been stashed yet.</summary>
         private void EnsureUpgradeWindowCreated()

@@ -624,7 +624,7 @@ namespace TweaksPP
 
                 var area = s_forestryAreaField.GetValue(proto);
 
-                s_savedArea = area;
+                s_savedArea = s_forestryAreaField.GetValue(proto);
 
                 s_maxAreaEdgeSizeField.SetValue(area, new Mafi.RelTile1i(9999));
                 s_forestryAreaField.SetValue(proto, area);

@@ -15,7 +15,7 @@ namespace TweaksPP
         // Re-applies the sound multipliers every 3s.
         private float _soundTimer = 0f;
 
-        // Refreshes keybinds and the stuck-truck dump toggle every 2s.
+        // Refreshes keybinds, the stuck-truck dump toggle and the primary shipyard every 2s.
         private float _hqGreyTimer = 0f;
 
         private float _pinnedSortTimer = 0f;
@@ -77,6 +77,7 @@ namespace TweaksPP
                 _hqGreyTimer = 0f;
                 KeybindReader.Refresh();
                 Window?.RefreshStuckTruckDumpToggle();
+                Manager.CapturePrimaryShipyard();
             }
 
             _pinnedSortTimer += Time.deltaTime;
