@@ -78,6 +78,98 @@ namespace TweaksPP
             }
         }
 
+        // Called every second by TweaksPPTicker. With one of the four sort settings on, orders the
+        // column's rows by stored quantity or by fill of storage, high to low or (the *LowHigh
+        // settings) low to high; the first setting that is on decides. A row moves past another
+        // only when OutranksByMargin says so, so near-equal rows do not swap back and forth. When
+        // all four go off, the game's order (m_productRows) is put back once.
+        public static void Tick()
+        {
+            bool byQuantity = TweaksPPManager.PinnedSortedEnabled || TweaksPPManager.PinnedSortedLowHighEnabled;
+            bool enabled = byQuantity || TweaksPPManager.PinnedSortedByStorageEnabled
+                || TweaksPPManager.PinnedSortedByStorageLowHighEnabled;
+            if (!enabled && !s_wasEnabled) return;
+
+            object? hud = s_hud;
+            if (hud == null || !s_reflectionReady) return;
+
+            try
+            {
+                object? column = s_columnField!.GetValue(hud);
+                if (column == null) return;
+                // The player is dragging a row: leave the column alone until the drop.
+                if (s_isReorderingField!.GetValue(column) is bool reordering && reordering) return;
+                var rows = s_rowsField!.GetValue(hud) as Mafi.Collections.Lyst<PinnedProductsHud.PinnedProductRow>;
+                var children = s_childrenField!.GetValue(column) as Mafi.Collections.Lyst<Mafi.Unity.UiToolkit.Component.UiComponent>;
+                if (rows == null || children == null) return;
+
+                var order = new List<object>();
+                if (!enabled)
+                {
+                    order.AddRange(rows);
+                    s_wasEnabled = false;
+                }
+                else
+                {
+                    bool descending = byQuantity
+                        ? TweaksPPManager.PinnedSortedEnabled
+                        : TweaksPPManager.PinnedSortedByStorageEnabled;
+                    var keys = new Dictionary<object, long>();
+                    foreach (var child in children)
+                    {
+                        order.Add(child);
+                        keys[child] = SortKey(child, byQuantity);
+                    }
+                    // Insertion sort that starts from the order on screen.
+                    for (int i = 1; i < order.Count; i++)
+                    {
+                        object row = order[i];
+                        int j = i;
+                        while (j > 0 && OutranksByMargin(keys[row], keys[order[j - 1]], descending))
+                        {
+                            order[j] = order[j - 1];
+                            j--;
+                        }
+                        order[j] = row;
+                    }
+                    s_wasEnabled = true;
+                }
+
+                if (order.SequenceEqual(children)) return;
+
+                // Rebuild the column in the new order through its Add(IEnumerable<T>).
+                MethodInfo add = s_addMethod!;
+                Type itemType = add.GetParameters()[0].ParameterType.GetGenericArguments()[0];
+                if (itemType.IsGenericParameter)
+                {
+                    itemType = typeof(Mafi.Unity.UiToolkit.Component.UiComponent);
+                    add = add.MakeGenericMethod(itemType);
+                }
+                Array items = Array.CreateInstance(itemType, order.Count);
+                for (int i = 0; i < order.Count; i++) items.SetValue(order[i], i);
+                s_clearMethod!.Invoke(column, null);
+                add.Invoke(column, new object[] { items });
+                s_altBgMethod!.Invoke(hud, null);
+                if (TweaksPPManager.PinnedTwentyPerColumnEnabled)
+                {
+                    PinnedProductsPatch.ReapplyTwentyPerColumn(hud);
+                }
+            }
+            catch (Exception)
+            {
+                // The column keeps its current order.
+            }
+        }
+
+        // Stored quantity, or fill of storage in tenths of a percent (0 without capacity).
+        private static long SortKey(object row, bool byQuantity)
+        {
+            long stored = ((QuantityLarge)s_getStoredMethod!.Invoke(row, null)!).Value;
+            if (byQuantity) return stored;
+            long capacity = ((QuantityLarge)s_getCapacityMethod!.Invoke(row, null)!).Value;
+            return capacity <= 0L ? 0L : (long)(stored * 1000.0 / capacity);
+        }
+
         // Hysteresis gate: returns true only when `candidate` beats
         // `incumbent` by more than about 5% (at least 1).
         private static bool OutranksByMargin(long candidate, long incumbent, bool descending)

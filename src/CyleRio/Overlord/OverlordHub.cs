@@ -282,14 +282,7 @@ public static class OverlordHub
 
     private static void MakeDraggable(Window window)
     {
-        try
-        {
-            MethodInfo m = typeof(Window).GetMethod("MakeMovable", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            if (m != null) { m.Invoke(window, null); }
-        }
-        catch (Exception)
-        {
-        }
+        TweaksPP.WindowHelper.MakeDraggable(window);
     }
 
     private static void HandleControllerActivated(IUnityInputController controller)

@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+using Mafi.Core.Products;
+
+namespace TweaksPP
+{
+    /// <summary>
+    /// Swaps the two sides of a recipe's display, so the outputs are shown where the inputs were
+    /// and the other way round.
+    ///
+    /// Inferred from the setting (RecipeDisplaySwapEnabled) and from LoadProfile's status text
+    /// ("recipe display ... applies after a save reload"): the setting is read once, when the
+    /// patches are applied, and the prefix on RecipeDisplay.SetRecipe(inputs, outputs) is only
+    /// installed when it is on; the prefix swaps the two sides it is handed.
+    /// </summary>
+    public static class RecipeDisplayPatch
+    {
+        private const string FEATURE = "Tweaks++ recipe display swap";
+
+        public static void Apply(Harmony harmony)
+        {
+            if (!TweaksPPManager.RecipeDisplaySwapEnabled) return;
+            try
+            {
+                Type displayType = TweaksReflection.GetTypeOrWarn(
+                    "Mafi.Unity.Ui.Library.RecipeDisplay, Mafi.Unity", FEATURE);
+                if (displayType == null) return;
+
+                MethodInfo setRecipe = TweaksReflection.GetMethodOrWarn(displayType, "SetRecipe",
+                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, FEATURE, null);
+                if (setRecipe == null) return;
+
+                harmony.Patch(setRecipe,
+                    prefix: new HarmonyMethod(typeof(RecipeDisplayPatch), nameof(SetRecipePrefix)));
+            }
+            catch (Exception) { }
+        }
+
+        public static void SetRecipePrefix(
+            ref IReadOnlyList<ProductProto> inputs, ref IReadOnlyList<ProductProto> outputs)
+        {
+            (inputs, outputs) = (outputs, inputs);
+        }
+    }
+}
