@@ -23,27 +23,6 @@ namespace TweaksPP
         private const string FEATURE = "Tweaks++ mining tower area colours";
 
         private static TowerAreasRenderer? s_renderer;
-        private static Color[]? s_palette;
-
-        /// <summary>The mine-tower line palette, read once from MiningTowerLabelVanillaPatch.</summary>
-        internal static Color[] Palette
-        {
-            get
-            {
-                if (s_palette == null)
-                {
-                    try
-                    {
-                        s_palette = typeof(MiningTowerLabelVanillaPatch)
-                            .GetField("s_lineColors", BindingFlags.NonPublic | BindingFlags.Static)?
-                            .GetValue(null) as Color[];
-                    }
-                    catch (Exception) { }
-                    s_palette ??= new Color[0];
-                }
-                return s_palette;
-            }
-        }
 
         public static void Apply(Harmony harmony)
         {
@@ -90,7 +69,7 @@ namespace TweaksPP
             {
                 if (tower == null) return;
                 int idx = MiningTowerColorData.GetIndex(tower.Id.Value);
-                Color[] palette = Palette;
+                Color[] palette = MiningTowerLabelVanillaPatch.s_lineColors;
                 if (idx <= 0 || idx >= palette.Length) return;
                 __result = palette[idx];
             }

@@ -58,7 +58,7 @@ namespace TweaksPP
             {
                 Row row = new Row(4.px());
                 row.AlignItemsCenter();
-                int count = Math.Min(s_names.Length, MineTowerAreaColorPatch.Palette.Length);
+                int count = Math.Min(s_names.Length, MiningTowerLabelVanillaPatch.s_lineColors.Length);
                 for (int i = 0; i < count; i++)
                 {
                     int index = i;

@@ -96,7 +96,7 @@ namespace TweaksPP
     /// Palette chosen by the line-color setting; RenderUpdatePostfix clamps the index into range
     /// before reading it.
     /// </summary>
-    private static readonly Color[] s_lineColors =
+    internal static readonly Color[] s_lineColors =
     {
       new Color(0.31f, 0.55f, 1f),   // cyan (vanilla)
       new Color(1f, 0.86f, 0.2f),    // yellow

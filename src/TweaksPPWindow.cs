@@ -344,6 +344,7 @@ namespace TweaksPP
             Header(c, "Mining tower labels");
             AddToggle(c, "Mining tower labels", nameof(M.MiningTowerLabelsEnabled), null);
             AddNumber(c, "Label scale", nameof(M.MiningTowerLabelsScale), 0.1f, 5f, 0.1f, null);
+            AddNumber(c, "Label height over the tower", nameof(M.MiningTowerLabelsTowerHeight), -30f, 100f, 1f, null);
             AddNumber(c, "Label height over the area", nameof(M.MiningTowerLabelsAreaHeight), -30f, 100f, 1f, null);
             AddNumber(c, "Area line width", nameof(M.MiningTowerLabelsLineWidth), 0.1f, 5f, 0.1f, null);
             AddChoice(c, "Area line colour", LINE_COLORS, 0, () => M.MiningTowerLabelsLineColorIndex, v => M.MiningTowerLabelsLineColorIndex = v, null);
