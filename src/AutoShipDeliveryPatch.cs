@@ -10,12 +10,11 @@ namespace TweaksPP
     /// Sends the player's ship on its own to a world map mine as soon as the mine has cargo
     /// waiting, without the player sending it.
     ///
-    /// Inferred from the setting (AutoShipDeliveryEnabled, loaded early so it is known when the
-    /// patches are applied) and from SetDependencies being handed the world map and the traveling
-    /// fleet: Apply postfixes WorldMapMine.ProduceCargo when the setting is on; the postfix finds the
+    /// Inferred from the setting (AutoShipDeliveryEnabled) and from SetDependencies being handed the
+    /// world map and the traveling fleet: Apply postfixes WorldMapMine.ProduceCargo; the postfix finds the
     /// mine's location on the world map and asks the fleet manager to send the fleet there
     /// (TravelingFleetManager.TrySendFleetTo, which refuses while the fleet is already under way).
-    /// The postfix also reads the setting, so turning it off stops the deliveries at once.
+    /// The postfix reads the setting, so it takes effect at once, whichever save it was set in.
     /// </summary>
     public static class AutoShipDeliveryPatch
     {
@@ -26,7 +25,6 @@ namespace TweaksPP
 
         public static void Apply(Harmony harmony)
         {
-            if (!TweaksPPManager.AutoShipDeliveryEnabled) return;
             try
             {
                 MethodInfo produceCargo = TweaksReflection.GetMethodOrWarn(typeof(WorldMapMine), "ProduceCargo",

@@ -11,9 +11,9 @@ namespace TweaksPP
     /// and the other way round.
     ///
     /// Inferred from the setting (RecipeDisplaySwapEnabled) and from LoadProfile's status text
-    /// ("recipe display ... applies after a save reload"): the setting is read once, when the
-    /// patches are applied, and the prefix on RecipeDisplay.SetRecipe(inputs, outputs) is only
-    /// installed when it is on; the prefix swaps the two sides it is handed.
+    /// ("recipe display ... applies after a save reload"): the prefix on
+    /// RecipeDisplay.SetRecipe(inputs, outputs) reads the setting when a display is filled, so
+    /// displays built after a change (or a reload) show it; it swaps the two sides it is handed.
     /// </summary>
     public static class RecipeDisplayPatch
     {
@@ -21,7 +21,6 @@ namespace TweaksPP
 
         public static void Apply(Harmony harmony)
         {
-            if (!TweaksPPManager.RecipeDisplaySwapEnabled) return;
             try
             {
                 Type displayType = TweaksReflection.GetTypeOrWarn(
@@ -41,7 +40,7 @@ namespace TweaksPP
         public static void SetRecipePrefix(
             ref IReadOnlyList<ProductProto> inputs, ref IReadOnlyList<ProductProto> outputs)
         {
-            (inputs, outputs) = (outputs, inputs);
+            if (TweaksPPManager.RecipeDisplaySwapEnabled) (inputs, outputs) = (outputs, inputs);
         }
     }
 }

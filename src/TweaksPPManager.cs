@@ -860,6 +860,8 @@ namespace TweaksPP
                 RecipeDisplaySwapEnabled = false;
                 PinnedSingleColumnEnabled = false;
                 PinnedTwentyPerColumnEnabled = false;
+                PinnedPerColumnLimit = 20;
+                PinnedLowOnlyLimit = 10;
                 PlanningBuildingColorIndex = 0;
                 MoltenSlopesEnabled = false;
                 AllowSteamEnabled = false;

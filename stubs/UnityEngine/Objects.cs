@@ -96,6 +96,9 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true)!;
             Attach(c);
+            // A text mesh comes with the renderer that draws it, holding the font's material.
+            if (c is TextMesh && GetComponent<MeshRenderer>() is null)
+                ((MeshRenderer)AddComponent(typeof(MeshRenderer))).material = new Material(Shader.Find("GUI/Text Shader")!);
             if (c is MonoBehaviour mb) mb.Awaken();
             return c;
         }
@@ -328,6 +331,7 @@ namespace UnityEngine
             ForLive(mb => mb.StepCoroutines());
             ForLive(mb => mb.Invoke("LateUpdate"));
             UiTick?.Invoke();
+            GUI.HostLabels.Clear(); // a pass that draws nothing leaves none
             ForLive(mb => mb.Invoke("OnGUI"));
         }
 

@@ -189,6 +189,7 @@ public class OverlordWindow : Window, IRootEscapeHandler
 
     public bool OnEscape()
     {
+        if (IsOpen && IsPinned) { return false; }
         if (m_escRegistered)
         {
             m_escapeManager.ClearRootEscapeHandler(this);
