@@ -43,7 +43,8 @@ public sealed class ModHost
         SettingsFolder = config;
     }
 
-    public void Load(string saveName)
+    /// <summary>Loads the mod; <paramref name="earlierMods"/> plays mods that the game initializes before it.</summary>
+    public void Load(string saveName, Action<DependencyResolver>? earlierMods = null)
     {
         var manifest = new ModManifest("TweaksPP", ModFolder);
         Mod = new TweaksPPMod(manifest);
@@ -61,6 +62,7 @@ public sealed class ModHost
         Resolver.Resolve<Mafi.Core.SaveGame.SaveManager>().SetGameName(saveName);
 
         Mod.EarlyInit(Resolver);
+        earlierMods?.Invoke(Resolver);
         Mod.Initialize(Resolver, gameWasLoaded: true);
     }
 

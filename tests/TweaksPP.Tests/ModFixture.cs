@@ -37,7 +37,9 @@ namespace TweaksPP.Tests
         public ModFixture()
         {
             Host = new ModHost();
-            Host.Load("Test save");
+            // Another mod registers its HUD element before the layout exists (J25's queue).
+            Host.Load("Test save", r => r.Resolve<TweaksPPManager>()
+                .RegisterExternalHudElement("earlyMod_panel", "Early mod panel", new VisualElement()));
             Host.Run(3f);
         }
 
