@@ -397,12 +397,16 @@ namespace TweaksPP
 			ForcePinnedSingleColumn(flags);
 		}
 
+		// Counts Enable calls: a pass left over from an earlier switch-on stops.
+		private int _attachRun;
+
 		private IEnumerator AttachDeferred()
 		{
+			int run = ++_attachRun;
 			// Initial attach after a short delay
 			yield return new WaitForSeconds(3.0f);
 
-			if (!_enabled) yield break;
+			if (!_enabled || run != _attachRun) yield break;
 
 			var flags = BindingFlags.Instance | BindingFlags.NonPublic;
 
@@ -433,7 +437,7 @@ namespace TweaksPP
 
 			// Second pass for elements that appear later
 			yield return new WaitForSeconds(5f);
-			if (!_enabled) yield break;
+			if (!_enabled || run != _attachRun) yield break;
 
 			AttachCalendarChildren(flags);
 			AttachPinnedProducts(flags);

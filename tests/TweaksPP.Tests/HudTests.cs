@@ -439,9 +439,10 @@ namespace TweaksPP.Tests
         [Fact]
         public void SavedFiles_AreReadBackWhenTheHudAttaches()
         {
-            // Off until an attach pass pending from an earlier enable gives up: it would attach before the rescale.
+            // Switched on and off again shortly before: that switch-on's attach passes must not run for the next one.
+            Set(DRAG, true);
+            F.Run(6f);
             Set(DRAG, false);
-            F.Run(5.1f);
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile("x"))!);
             File.WriteAllLines(PosFile, new[]
                 { "screenWidth=960", "screenHeight=540", "m_priceDisplaysContainer=100,50", "junk", "calendar_child1=1,2,3", "pinnedProducts=a,b" });
