@@ -51,16 +51,9 @@ namespace TweaksPP.Tests
             Ui.SetToggle(F.Window, label, on);
         }
 
-        private void Press(string label, string sign, int times = 1)
-        {
-            var row = Ui.All(F.Window).First(c => c.AllChildren.Any(l => l is Label x && x.Text == label));
-            var button = row.AllChildren.OfType<ButtonText>().First(b => b.Text == sign);
-            for (int i = 0; i < times; i++) Ui.Click(button);
-        }
-
         private void StepTo(string label, Func<float> value, float target)
         {
-            for (int i = 0; i < 40 && Math.Abs(value() - target) > 1e-3f; i++) Press(label, value() > target ? "-" : "+");
+            for (int i = 0; i < 40 && Math.Abs(value() - target) > 1e-3f; i++) Ui.Step(F.Window, label, value() > target ? "-" : "+");
             Assert.Equal(target, value(), 3);
         }
 
@@ -477,10 +470,10 @@ namespace TweaksPP.Tests
         {
             try
             {
-                Press(ShadowQ, "-", 3);
+                Ui.Step(F.Window, ShadowQ, "-", 3);
                 Assert.Equal(1, M.ShadowQualityLevel);
                 Assert.Equal(2, QualitySettings.shadowCascades);
-                Press(ShadowQ, "+", 3);
+                Ui.Step(F.Window, ShadowQ, "+", 3);
                 Assert.Equal(2, M.ShadowQualityLevel);
                 Assert.Equal(4, QualitySettings.shadowCascades);
             }
@@ -577,12 +570,12 @@ namespace TweaksPP.Tests
             renderer.AddEntity(Paused(true));
             try
             {
-                Press(BlueprintColor, "-", 2);
+                Ui.Step(F.Window, BlueprintColor, "-", 2);
                 Assert.Equal(0, M.PlanningBuildingColorIndex);
                 renderer.RenderUpdate();
                 Assert.Equal(InstancedChunkBasedLayoutEntitiesRenderer.PAUSED_BLUEPRINT_COLOR, renderer.Instances[0].Color);
 
-                Press(BlueprintColor, "+", 12);
+                Ui.Step(F.Window, BlueprintColor, "+", 12);
                 Assert.Equal(8, M.PlanningBuildingColorIndex);
                 renderer.RenderUpdate();
                 Assert.Equal(new ColorRgba(245, 245, 245, 128), renderer.Instances[0].Color);

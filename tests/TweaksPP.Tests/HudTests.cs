@@ -51,12 +51,6 @@ namespace TweaksPP.Tests
         private static string PosFile => SettingsFile("hud_positions.txt");
         private static string Read(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
 
-        private UiComponent RowOf(string label) =>
-            Ui.All(F.Window).First(c => c.AllChildren.Any(l => l is Label x && x.Text == label));
-        private void Step(string label, string sign, int times = 1)
-        {
-            for (int i = 0; i < times; i++) Ui.Click(Ui.Button(RowOf(label), sign));
-        }
         private void Set(string label, bool on) => Ui.SetToggle(F.Window, label, on);
         private void Press(string button) => Ui.Click(Ui.Button(F.Window, button));
 
@@ -209,12 +203,12 @@ namespace TweaksPP.Tests
             Assert.Contains(("pinnedProducts", "Pinned Products"), F.Manager.GetDiscoveredHudElements());
             try
             {
-                Step("Top Left Panel", "+", 2);
+                Ui.Step(F.Window, "Top Left Panel", "+", 2);
                 Assert.Equal(1.1f, ScaleOf(topLeft), 3);
-                Assert.Contains(RowOf("Top Left Panel").AllChildren.OfType<Label>(), l => l.Text == "+10 %");
+                Assert.Contains(Ui.RowOf(F.Window, "Top Left Panel").AllChildren.OfType<Label>(), l => l.Text == "+10 %");
                 Assert.Contains("m_topLeftContainer=10", Read(SettingsFile("hud_scales.txt")));
 
-                Ui.Click(Ui.All(RowOf("Top Left Panel")).OfType<Toggle>().First());
+                Ui.Click(Ui.All(Ui.RowOf(F.Window, "Top Left Panel")).OfType<Toggle>().First());
                 Assert.True(Hidden(topLeft));
                 Assert.Contains("m_topLeftContainer", Read(SettingsFile("hud_hidden.txt")));
             }
@@ -223,7 +217,7 @@ namespace TweaksPP.Tests
             Assert.False(Hidden(topLeft));
             Assert.False(File.Exists(SettingsFile("hud_scales.txt")));
             Assert.False(File.Exists(SettingsFile("hud_hidden.txt")));
-            Assert.DoesNotContain(Ui.All(RowOf("Top Left Panel")).OfType<Toggle>(), t => t.IsOn);
+            Assert.DoesNotContain(Ui.All(Ui.RowOf(F.Window, "Top Left Panel")).OfType<Toggle>(), t => t.IsOn);
         }
 
         [Fact]
@@ -235,16 +229,16 @@ namespace TweaksPP.Tests
             int h = Layout.GetNotifTabHeight("AlertsHudTab"), w = Layout.GetNotifTabWidth("AlertsHudTab");
             try
             {
-                Step("Alerts: height", "+");
-                Step("Alerts: width", "-");
+                Ui.Step(F.Window, "Alerts: height", "+");
+                Ui.Step(F.Window, "Alerts: width", "-");
                 Assert.Equal(h + 20f, alerts.style.minHeight.value.value);
                 Assert.Equal(w - 20f, alerts.worldBound.width);
                 Assert.Contains($"AlertsHudTab={h + 20},{w - 20}", Read(SettingsFile("hud_notif_heights.txt")));
             }
             finally
             {
-                Step("Alerts: height", "-");
-                Step("Alerts: width", "+");
+                Ui.Step(F.Window, "Alerts: height", "-");
+                Ui.Step(F.Window, "Alerts: width", "+");
             }
 
             VisualElement notifButtons = Part("m_notificationsButtons");
@@ -312,7 +306,7 @@ namespace TweaksPP.Tests
                 F.Manager.RegisterExternalHudElement("otherMod_panel", "Other mod panel", panel);
                 Assert.True(F.Manager.IsExternalHudElement("otherMod_panel"));
                 F.Run(2.1f);
-                Step("Other mod panel", "+", 4);
+                Ui.Step(F.Window, "Other mod panel", "+", 4);
                 Assert.Equal(1.2f, ScaleOf(panel), 3);
 
                 // Kept through a new discovery of the HUD, draggable once the drag manager is on.
@@ -480,16 +474,16 @@ namespace TweaksPP.Tests
             VisualElement electricity = bar.Children().ElementAt(1);
             try
             {
-                Step("Main Stats", "+", 4);
-                Step("Electricity", "+", 4);
+                Ui.Step(F.Window, "Main Stats", "+", 4);
+                Ui.Step(F.Window, "Electricity", "+", 4);
                 Assert.Equal(1.2f, ScaleOf(bar), 3);
                 Assert.Equal(1f, ScaleOf(electricity), 3);
-                Step("Electricity", "+", 2);
+                Ui.Step(F.Window, "Electricity", "+", 2);
                 Assert.Equal(1.3f / 1.2f, ScaleOf(electricity), 3);
-                Step("Main Stats", "-", 4);
+                Ui.Step(F.Window, "Main Stats", "-", 4);
                 Assert.Equal(1.3f, ScaleOf(electricity), 3);
 
-                Ui.Click(Ui.All(RowOf("Main Stats")).OfType<Toggle>().First());
+                Ui.Click(Ui.All(Ui.RowOf(F.Window, "Main Stats")).OfType<Toggle>().First());
                 Assert.Equal(Visibility.Hidden, bar.resolvedStyle.visibility);
                 Assert.Equal(Visibility.Visible, electricity.resolvedStyle.visibility);
                 Assert.False(Hidden(bar));
@@ -592,7 +586,7 @@ namespace TweaksPP.Tests
 
                 Set("Limit the rows per column", true);
                 Assert.Equal(new[] { 20, 5 }, ColumnSizes());
-                Step("Rows per column", "+");
+                Ui.Step(F.Window, "Rows per column", "+");
                 Assert.Equal(21, M.PinnedPerColumnLimit);
                 Assert.Equal(new[] { 21, 4 }, ColumnSizes());
                 Pin(1);
@@ -600,7 +594,7 @@ namespace TweaksPP.Tests
             }
             finally
             {
-                Step("Rows per column", "-");
+                Ui.Step(F.Window, "Rows per column", "-");
                 Set("Limit the rows per column", false);
                 UnpinAll();
             }
@@ -698,7 +692,7 @@ namespace TweaksPP.Tests
                 F.Run(1.1f);
                 // Eleven rows at 60 % or less; the ten lowest show.
                 Assert.Equal(new[] { false, true, true, false, true, false, true, true, true, true, true, true, true }, Shown());
-                Step("Most low products shown", "+");
+                Ui.Step(F.Window, "Most low products shown", "+");
                 F.Run(1.1f);
                 Assert.Equal(new[] { false, true, true, false, true, true, true, true, true, true, true, true, true }, Shown());
 
@@ -725,11 +719,11 @@ namespace TweaksPP.Tests
             {
                 foreach (long[] order in new[] { new long[] { 50, 30, 10 }, new long[] { 10, 30, 50 }, new long[] { 30, 10, 50 }, new long[] { 50, 10, 30 } })
                 {
-                    Step("Sort the rows", "+");
+                    Ui.Step(F.Window, "Sort the rows", "+");
                     F.Run(1.1f);
                     Assert.Equal(order, Order());
                 }
-                Step("Sort the rows", "-", 4);
+                Ui.Step(F.Window, "Sort the rows", "-", 4);
                 Assert.False(M.PinnedSortedEnabled || M.PinnedSortedLowHighEnabled || M.PinnedSortedByStorageEnabled || M.PinnedSortedByStorageLowHighEnabled);
                 F.Run(1.1f);
                 Assert.Equal(new long[] { 10, 50, 30 }, Order());
@@ -744,7 +738,7 @@ namespace TweaksPP.Tests
             Pin(100); Pin(104); Pin(120);
             try
             {
-                Step("Sort the rows", "+");
+                Ui.Step(F.Window, "Sort the rows", "+");
                 F.Run(1.1f);
                 Assert.Equal(new long[] { 120, 100, 104 }, Order());
 
@@ -757,7 +751,7 @@ namespace TweaksPP.Tests
             }
             finally
             {
-                Step("Sort the rows", "-");
+                Ui.Step(F.Window, "Sort the rows", "-");
                 UnpinAll();
             }
         }

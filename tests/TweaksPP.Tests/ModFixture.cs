@@ -61,6 +61,16 @@ namespace TweaksPP.Tests
             All(root).Where(c => c.AllChildren.Any(l => l is Label x && x.Text == label))
                 .SelectMany(r => r.AllChildren.OfType<T>()).First();
 
+        /// <summary>The first element that has a label <paramref name="label"/> among its children: a settings row.</summary>
+        public static UiComponent RowOf(UiComponent root, string label) =>
+            All(root).First(c => c.AllChildren.Any(l => l is Label x && x.Text == label));
+
+        /// <summary>Clicks the stepper's "+" or "-" in the row that shows <paramref name="label"/>.</summary>
+        public static void Step(UiComponent root, string label, string sign, int times = 1)
+        {
+            for (int i = 0; i < times; i++) Click(Button(RowOf(root, label), sign));
+        }
+
         public static ButtonText Button(UiComponent root, string text) =>
             All(root).OfType<ButtonText>().First(b => b.Text == text);
 

@@ -42,12 +42,6 @@ namespace TweaksPP.Tests
         private UiComponent Tab => F.Window;
 
         /// <summary>Clicks the stepper button <paramref name="sign"/> in the settings row <paramref name="label"/>.</summary>
-        private void Step(string label, string sign)
-        {
-            UiComponent row = Ui.All(Tab).First(c => c.AllChildren.Any(l => l is Label x && x.Text == label));
-            Ui.Click(row.AllChildren.OfType<ButtonText>().First(b => b.Text == sign));
-        }
-
         private void Frame() => F.Run(ModHost.FrameSeconds);
 
         private Farm NewFarm(bool withOutput) =>
@@ -185,8 +179,8 @@ namespace TweaksPP.Tests
             try
             {
                 Assert.NotNull(icon().style.backgroundImage.value.texture);
-                Step("Label height over the tower", "+");
-                Step("Area line width", "-");
+                Ui.Step(Tab, "Label height over the tower", "+");
+                Ui.Step(Tab, "Area line width", "-");
                 overlay.RenderUpdate();
                 overlay.RenderUpdate();
                 Assert.Equal(20f + 51f, overlay.LineOf(above)!.Points[1].y, 3);
