@@ -1361,6 +1361,16 @@ namespace TweaksPP
         /// </summary>
         public void SetProductsManager(IProductsManager pm) => _productsManager = pm;
 
+        /// <summary>Shadows on or off, their quality and the custom distance, from the settings.</summary>
+        public void ApplyShadowSettings()
+        {
+            if (DisableShadowsEnabled) QualitySettings.shadows = ShadowQuality.Disable;
+            else QualitySettings.shadows = ShadowQuality.All;
+            ApplyShadowQuality();
+            if (CustomShadowsEnabled && !DisableShadowsEnabled) ApplyCustomShadows();
+            else if (!CustomShadowsEnabled) ResetShadows();
+        }
+
         /// <summary>
         /// Hands the game's primary shipyard to the preload manager once there is one (or a new one
         /// after a load), then reconciles so held cargo and deliveries resume.
@@ -1479,11 +1489,7 @@ namespace TweaksPP
                 SaveToggles();
                 ApplyCameraSettings();
                 TweaksPPPatches.ApplyZoomValues();
-                if (DisableShadowsEnabled) QualitySettings.shadows = ShadowQuality.Disable;
-                else QualitySettings.shadows = ShadowQuality.All;
-                ApplyShadowQuality();
-                if (CustomShadowsEnabled && !DisableShadowsEnabled) ApplyCustomShadows();
-                else if (!CustomShadowsEnabled) ResetShadows();
+                ApplyShadowSettings();
                 ApplyStorageThroughput();
                 ApplyFogSettings();
                 ApplySoundMultipliers();

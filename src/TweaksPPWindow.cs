@@ -148,10 +148,10 @@ namespace TweaksPP
             AddToggle(c, "Camera can go below the ground", nameof(M.GroundClippingEnabled), null);
             AddToggle(c, "Unlimited zoom", nameof(M.UnlimitedZoomEnabled), ApplyCamera);
             Header(c, "Shadows");
-            AddToggle(c, "Disable shadows", nameof(M.DisableShadowsEnabled), ApplyShadows);
-            AddToggle(c, "Custom shadow distance", nameof(M.CustomShadowsEnabled), ApplyShadows);
-            AddNumber(c, "Shadow distance", nameof(M.ShadowDistance), 500f, float.MaxValue, 250f, ApplyShadows);
-            AddChoice(c, "Shadow quality", SHADOW_QUALITY, 1, () => M.ShadowQualityLevel, v => M.ShadowQualityLevel = v, ApplyShadows);
+            AddToggle(c, "Disable shadows", nameof(M.DisableShadowsEnabled), _manager.ApplyShadowSettings);
+            AddToggle(c, "Custom shadow distance", nameof(M.CustomShadowsEnabled), _manager.ApplyShadowSettings);
+            AddNumber(c, "Shadow distance", nameof(M.ShadowDistance), 500f, float.MaxValue, 250f, _manager.ApplyShadowSettings);
+            AddChoice(c, "Shadow quality", SHADOW_QUALITY, 1, () => M.ShadowQualityLevel, v => M.ShadowQualityLevel = v, _manager.ApplyShadowSettings);
             Header(c, "Weather and particles");
             AddToggle(c, "Disable fog", nameof(M.DisableFogEnabled), _manager.ApplyFogSettings);
             AddToggle(c, "Reduce fog", nameof(M.ReduceFogEnabled), _manager.ApplyFogSettings);
@@ -368,14 +368,6 @@ namespace TweaksPP
         {
             _manager.ApplyCameraSettings();
             TweaksPPPatches.ApplyZoomValues();
-        }
-
-        private void ApplyShadows()
-        {
-            UnityEngine.QualitySettings.shadows = M.DisableShadowsEnabled ? UnityEngine.ShadowQuality.Disable : UnityEngine.ShadowQuality.All;
-            _manager.ApplyShadowQuality();
-            if (M.CustomShadowsEnabled && !M.DisableShadowsEnabled) { _manager.ApplyCustomShadows(); }
-            else if (!M.CustomShadowsEnabled) { _manager.ResetShadows(); }
         }
 
         // ---- vehicles ----
