@@ -138,17 +138,11 @@ namespace TweaksPP
                 if (order.SequenceEqual(children)) return;
 
                 // Rebuild the column in the new order through its Add(IEnumerable<T>).
-                MethodInfo add = s_addMethod!;
-                Type itemType = add.GetParameters()[0].ParameterType.GetGenericArguments()[0];
-                if (itemType.IsGenericParameter)
-                {
-                    itemType = typeof(Mafi.Unity.UiToolkit.Component.UiComponent);
-                    add = add.MakeGenericMethod(itemType);
-                }
+                Type itemType = s_addMethod!.GetParameters()[0].ParameterType.GetGenericArguments()[0];
                 Array items = Array.CreateInstance(itemType, order.Count);
                 for (int i = 0; i < order.Count; i++) items.SetValue(order[i], i);
                 s_clearMethod!.Invoke(column, null);
-                add.Invoke(column, new object[] { items });
+                s_addMethod.Invoke(column, new object[] { items });
                 s_altBgMethod!.Invoke(hud, null);
                 if (TweaksPPManager.PinnedTwentyPerColumnEnabled)
                 {
