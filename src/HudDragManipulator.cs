@@ -561,7 +561,7 @@ namespace TweaksPP
         target.style.top = _currentTranslateY;
       }
 
-      _scaleFactor = FindAncestorScale(target);
+      _scaleFactor = FindAncestorScale(target.parent);
 
       if (target.panel != null && target.panel.visualTree != null)
       {

@@ -185,9 +185,17 @@ namespace TweaksPP.Tests
                 Assert.Same(home, prices.parent);
                 Assert.Equal(start, prices.worldBound);
                 Assert.False(File.Exists(PosFile));
+
+                home.style.scale = new Scale(new Vector3(0.5f, 0.5f, 1f));
+                Drag(prices, Inside(prices), Inside(prices) + new Vector2(20f, 0f));
+                start = prices.worldBound;
+                Drag(prices, Inside(prices), Inside(prices) + new Vector2(200f, 100f));
+                Assert.Equal(start.x + 200f, prices.worldBound.x, 0.01f);
+                Assert.Equal(start.y + 100f, prices.worldBound.y, 0.01f);
             }
             finally
             {
+                home.style.scale = StyleKeyword.Null;
                 Screen.HostSetSize(1920, 1080);
                 F.Run(0.1f);
                 DraggableOff();

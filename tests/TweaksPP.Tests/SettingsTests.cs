@@ -101,7 +101,7 @@ namespace TweaksPP.Tests
         }
 
         [Fact]
-        public void J2_ToolbarButtonAndAltWOpenTheTabAndEscClosesUnlessPinned()
+        public void J2_ToolbarButtonAndAltWOpenTheTabEscClosesAndAPinnedWindowOutlastsATool()
         {
             OverlordHub.CloseIfOpen(Hud);
             Assert.True(_f.Host.ToolbarButtonInPlace());
@@ -118,10 +118,15 @@ namespace TweaksPP.Tests
 
             Assert.True(Overlord.IsPinned);
             InputMgr.HandleEscape();
+            Assert.False(Overlord.IsOpen);
+
+            OpenOverlord();
+            _f.Run(ModHost.FrameSeconds);
+            InputMgr.ActivateNewController(new Mafi.Unity.Ui.Controllers.Designations.TerrainDesignationController());
             Assert.True(Overlord.IsOpen);
             Ui.Click(Ui.All(Overlord).OfType<ButtonIconGlow>().First());
             Assert.False(Overlord.IsPinned);
-            InputMgr.HandleEscape();
+            InputMgr.ActivateNewController(new Mafi.Unity.Ui.Controllers.Designations.TerrainDesignationController());
             Assert.False(Overlord.IsOpen);
         }
 

@@ -189,7 +189,6 @@ public class OverlordWindow : Window, IRootEscapeHandler
 
     public bool OnEscape()
     {
-        if (IsOpen && IsPinned) { return false; }
         if (m_escRegistered)
         {
             m_escapeManager.ClearRootEscapeHandler(this);
