@@ -225,6 +225,7 @@ namespace TweaksPP
         }
 
         public VehiclesReplacer VehiclesReplacer => _vehiclesReplacer;
+        public ProtosDb ProtosDb => _protosDb;
 
         public void ClearCompletedTasks()
         {

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Reflection;
 using Mafi;
 using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles;
 using Mafi.Localization;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
@@ -31,10 +33,10 @@ namespace TweaksPP
 
         private Toggle _designationsToggle;
         private Toggle _stuckTruckToggle;
+        private Toggle _stackerToggle;
         private int _hudBuiltCount = -1;
 
         private readonly TextField _amount;
-        private readonly TextField _replaceTaskId;
         private Column _vehicleTasks;
         private Label _replaceLabel;
         private DrivingEntityProto _replaceSource;
@@ -70,9 +72,6 @@ namespace TweaksPP
             _amount = new TextField();
             _amount.Text("1");
             _amount.MaxWidth(new Px(100f));
-            _replaceTaskId = new TextField();
-            _replaceTaskId.Placeholder(Loc("Task id"));
-            _replaceTaskId.MaxWidth(new Px(100f));
 
             _tabs = new TabContainer();
             _pages = new Column[TAB_NAMES.Length];
@@ -107,14 +106,17 @@ namespace TweaksPP
 
         /// <summary>
         /// Called when the tab is shown and every 2 s. A Parking HQ takes over stuck trucks, so the
-        /// stuck-truck dump stands aside and its control is disabled. The HUD page is built again
-        /// when the list of discovered HUD elements changed, as they are found after this window.
+        /// stuck-truck dump stands aside and its control is disabled. The stacker toggle, which the
+        /// stacker window also changes, and the status line show the current values. The HUD page is
+        /// built again when the list of discovered HUD elements changed, as they are found after this window.
         /// </summary>
         public void RefreshStuckTruckDumpToggle()
         {
             try
             {
                 _stuckTruckToggle?.RootElement.SetEnabled(!StuckTruckDumpPatch.ParkingHqPresent);
+                _stackerToggle?.Value(M.StackerDesignationsEnabled);
+                _status.Value(LocDyn(_manager.LastStatus ?? ""));
                 if (_manager.GetDiscoveredHudElements().Count != _hudBuiltCount)
                 {
                     RebuildPage(HUD_TAB);
@@ -175,7 +177,7 @@ namespace TweaksPP
             AddToggle(c, "Unlimited forestry and tower area", nameof(M.UnlimitedForestryEnabled), null);
             AddToggle(c, "Quick remove after a demolish drag", nameof(M.QuickRemoveDragEnabled), null);
             _designationsToggle = AddToggle(c, "Show terrain designations (Ctrl+Shift+D)", nameof(M.DesignationsVisualEnabled), null);
-            AddToggle(c, "Designations panel in the stacker window", nameof(M.StackerDesignationsEnabled), null);
+            _stackerToggle = AddToggle(c, "Designations around the stacker selected in the stacker window", nameof(M.StackerDesignationsEnabled), null);
             AddChoice(c, "Colour of paused blueprints", BLUEPRINT_COLORS, 0, () => M.PlanningBuildingColorIndex, v => M.PlanningBuildingColorIndex = v, null);
         }
 
@@ -286,11 +288,6 @@ namespace TweaksPP
             {
                 if (_replaceSource != null && _replaceTarget != null) { _manager.StartReplacementTask(_replaceSource, _replaceTarget, Amount()); }
             }));
-            replaceRow.Add(_replaceTaskId);
-            replaceRow.Add(Btn("Cancel replacement task", () =>
-            {
-                if (uint.TryParse(_replaceTaskId.GetText().Trim(), out uint id)) { _manager.CancelReplacementTask(id); }
-            }));
             c.Add(replaceRow);
 
             Header(c, "Tasks");
@@ -383,6 +380,12 @@ namespace TweaksPP
                 _replaceSource?.Strings.Name.TranslatedString ?? "?", _replaceTarget?.Strings.Name.TranslatedString ?? "?")));
         }
 
+        private string ProtoName(ProtoId id)
+        {
+            DrivingEntityProto proto = _manager.ProtosDb.All<DrivingEntityProto>().FirstOrDefault(p => p.Id == id);
+            return proto != null ? proto.Strings.Name.TranslatedString : id.Value;
+        }
+
         /// <summary>Every 2 s while the vehicles page shows, and after its buttons.</summary>
         private void RefreshVehicleTasks()
         {
@@ -404,7 +407,13 @@ namespace TweaksPP
                     TaskRow(ModTranslation.GetFmt("Ordered {0} x {1}", task.TotalOrdered, task.Proto.Strings.Name.TranslatedString),
                         task.Completed, () => _manager.RemoveOrderTask(task));
                 }
-                if (_manager.ScrapTasks.Count + _manager.OrderTasks.Count == 0)
+                foreach (VehiclesReplacer.ReplacementTask t in _manager.VehiclesReplacer.Tasks)
+                {
+                    uint id = t.Id;
+                    TaskRow(ModTranslation.GetFmt("Replacing {0} with {1}, limit {2}", ProtoName(t.SourceProtoId), ProtoName(t.TargetProtoId), t.Limit),
+                        false, () => _manager.CancelReplacementTask(id));
+                }
+                if (_manager.ScrapTasks.Count + _manager.OrderTasks.Count + _manager.VehiclesReplacer.Tasks.Count == 0)
                 {
                     _vehicleTasks.Add(new Label(Loc("(none)")).Color(COLOR_GRAY));
                 }

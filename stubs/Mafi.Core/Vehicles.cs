@@ -134,7 +134,6 @@ namespace Mafi.Core.Vehicles
         {
             public uint Id;
             public ProtoId SourceProtoId, TargetProtoId;
-            public LogisticsZoneId ZoneId;
             public int Limit;
         }
 
@@ -142,26 +141,24 @@ namespace Mafi.Core.Vehicles
         private uint m_lastTaskId;
         public IReadOnlyList<ReplacementTask> Tasks => m_tasks;
 
-        public VehiclesReplacer() { }
-
         public VehiclesReplacer(InputScheduler inputScheduler)
         {
             inputScheduler.RegisterProcessor<AddVehicleReplacementTaskCmd>(c => AddTask(c));
             inputScheduler.RegisterProcessor<RemoveVehicleReplacementTaskCmd>(c => RemoveTask(c));
         }
 
-        public uint AddTask(AddVehicleReplacementTaskCmd cmd)
+        private uint AddTask(AddVehicleReplacementTaskCmd cmd)
         {
             var task = new ReplacementTask
             {
                 Id = ++m_lastTaskId, SourceProtoId = cmd.SourceProtoId, TargetProtoId = cmd.TargetProtoId,
-                ZoneId = cmd.ZoneId, Limit = cmd.Limit,
+                Limit = cmd.Limit,
             };
             m_tasks.Add(task);
             return task.Id;
         }
 
-        public bool RemoveTask(RemoveVehicleReplacementTaskCmd cmd) => m_tasks.RemoveAll(t => t.Id == cmd.TaskId) > 0;
+        private bool RemoveTask(RemoveVehicleReplacementTaskCmd cmd) => m_tasks.RemoveAll(t => t.Id == cmd.TaskId) > 0;
     }
 
     public partial class AddVehicleReplacementTaskCmd : IInputCommand

@@ -417,6 +417,8 @@ namespace TweaksPP.Tests
                 Assert.Contains(Ui.All(inspector), c => c is Label l && l.Text == "Designations");
                 Ui.SetToggle(inspector, "Designations on/off", true);
                 Assert.True(M.StackerDesignationsEnabled);
+                F.Run(2.1f);
+                Assert.True(Ui.Near<Toggle>(F.Window, "Designations around the stacker selected in the stacker window").IsOn);
                 inspector.SetEntity(new StackerTower(new LayoutEntityProto("Stacker"), new Tile2i(0, 0)));
                 F.Run(ModHost.FrameSeconds);
                 Assert.True(renderer.IsShown);

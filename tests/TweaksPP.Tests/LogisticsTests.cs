@@ -267,11 +267,12 @@ namespace TweaksPP.Tests
                 var task = replacer.Tasks.Last();
                 Assert.Equal(proto.Id, task.SourceProtoId);
 
-                Row replaceRow = Ui.All(_f.Window).OfType<Row>().First(r => r.AllChildren.OfType<ButtonText>().Any(b => b.Text == "Start replacement"));
-                replaceRow.AllChildren.OfType<TextField>().First().Text(task.Id.ToString());
-                Ui.Click(Ui.Button(replaceRow, "Cancel replacement task"));
+                _f.Run(2f);
+                Ui.Click(Ui.Button(RowOf(_f.Window, "Replacing T4Hauler with T4Hauler, limit 1"), "Cancel"));
                 _f.Run(0.2f);
                 Assert.DoesNotContain(task, replacer.Tasks);
+                _f.Run(2f);
+                Assert.False(Shows(_f.Window, "Replacing T4Hauler with T4Hauler, limit 1"));
             }
             finally
             {

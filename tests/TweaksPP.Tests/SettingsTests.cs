@@ -162,6 +162,8 @@ namespace TweaksPP.Tests
             try
             {
                 Confirm(Ui.Button(Overlord, "Save"));
+                _f.Run(2.1f);
+                Assert.Contains(Ui.All(_f.Window), c => c is Mafi.Unity.UiToolkit.Library.Label l && l.Text == "Tweaks++ profile saved.");
                 Assert.Equal("True", File.ReadAllLines(Path.Combine(ProfileDir, "default.txt"))[1]);
                 Assert.Contains("[POS]", File.ReadAllText(Path.Combine(ProfileDir, "default_hud.txt")));
 
