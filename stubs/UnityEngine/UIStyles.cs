@@ -281,6 +281,8 @@ namespace UnityEngine.UIElements
             _values.TryGetValue(p, out var v) ? (T)v : T.FromKeyword(StyleKeyword.Null);
         private void S<T>(T value, [CallerMemberName] string p = "") where T : struct, IStyleValue<T>
         {
+            bool had = _values.TryGetValue(p, out var old);
+            if (value.keyword == StyleKeyword.Null ? !had : had && old.Equals(value)) return;
             if (value.keyword == StyleKeyword.Null) _values.Remove(p); else _values[p] = value;
             VisualElement.s_layoutVersion++;
         }
