@@ -434,7 +434,7 @@ namespace UnityEngine.UIElements
     public partial class TextElement : VisualElement
     {
         private string _text = "";
-        public virtual string text { get => _text; set { _text = value ?? ""; s_layoutVersion++; } }
+        public virtual string text { get => _text; set { if (_text == (value ?? "")) return; _text = value ?? ""; s_layoutVersion++; } }
         internal override Vector2 IntrinsicContentSize() { float fs = resolvedStyle.fontSize; return new Vector2(text.Length * fs * 0.55f, string.IsNullOrEmpty(text) ? 0 : fs * 1.2f); }
     }
 
