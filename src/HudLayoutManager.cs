@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Reflection;
+using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -301,7 +302,13 @@ namespace TweaksPP
 					_discoveredElements.Add((key, label));
 				}
 
-				// Drag manipulator — attach if not already attached
+				// Drag manipulator — a new element for the key takes it over from the old one
+				if (_enabled && _manipulators.TryGetValue(key, out var old) && old.target != element)
+				{
+					old.CancelDrag();
+					old.target?.RemoveManipulator(old);
+					_manipulators.Remove(key);
+				}
 				if (_enabled && !_manipulators.ContainsKey(key))
 				{
 					AttachElement(element, key);
@@ -373,6 +380,8 @@ namespace TweaksPP
 				_savedPositions[kvp.Key] = scaled;
 				kvp.Value.SetTranslate(scaled);
 			}
+			_savedResWidth = newWidth;
+			_savedResHeight = newHeight;
 			SavePositions();
 		}
 
@@ -532,11 +541,12 @@ namespace TweaksPP
 
 				foreach (var col in statusBarComp.AllChildren)
 				{
-					int count = 0;
-					foreach (var child in col.AllChildren) count++;
+					int count = 0, realGroups = 0;
+					foreach (var child in col.AllChildren) { count++; if (child.AllChildren.Any()) realGroups++; }
 					if (count == 0) { g++; continue; } // empty column
 
-					if (count >= 2)
+					// The same rule as AttachStatusBarSubSections, so both use the same keys
+					if (realGroups >= 2)
 					{
 						// Multi-element column — each element is a separate group
 						int idx = 0;
