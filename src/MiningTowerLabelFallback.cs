@@ -74,7 +74,9 @@ namespace TweaksPP {
                 }
 
                 s_labelTex = new Texture2D(2, 2);
-                ImageConversion.LoadImage(s_labelTex, File.ReadAllBytes(png));
+                if (!ImageConversion.LoadImage(s_labelTex, File.ReadAllBytes(png))) {
+                    return false;
+                }
                 s_labelTex.wrapMode = TextureWrapMode.Clamp;
                 DontDestroyOnLoad(s_labelTex);
 

@@ -4,9 +4,9 @@
  * postfixes. When a tower is added, the newest list entry gets the image swap; every render pass
  * then walks the whole list and applies or reverts the swap, line width and color, camera-damped
  * panel scale and label height. Before any inline style is overwritten it is saved in static
- * dictionaries keyed by the data object, and s_swapped marks which entries carry the swap so
- * restoring touches only those. ApplyPatches must succeed and SetModPath must be called before the
- * label texture can load.
+ * dictionaries keyed by the data object; s_swapped marks which entries carry the swap and
+ * s_customized which the render pass changed, so restoring touches only those. ApplyPatches must
+ * succeed and SetModPath must be called before the label texture can load.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -79,6 +79,10 @@ namespace TweaksPP
 
     // ---- tracking ----
     private static readonly HashSet<object> s_swapped = new HashSet<object>();
+    /// <summary>
+    /// Entries whose scale, line or height the render pass changed, with or without the swap.
+    /// </summary>
+    private static readonly HashSet<object> s_customized = new HashSet<object>();
     /// <summary>
     /// Pre-swap inline styles of the icon element, keyed by data object; an entry is written only
     /// when none exists, so a repeated swap never replaces the real original with our own values,
@@ -185,8 +189,10 @@ namespace TweaksPP
         if (!File.Exists(texPath)) return false;
         // The 2x2 size is only a starting point; LoadImage resizes the texture to the decoded
         // image's dimensions.
-        s_labelTexture = new Texture2D(2, 2);
-        ImageConversion.LoadImage(s_labelTexture, File.ReadAllBytes(texPath));
+        var texture = new Texture2D(2, 2);
+        // An image that does not decode is not cached, so later calls try again.
+        if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(texPath))) return false;
+        s_labelTexture = texture;
         Object.DontDestroyOnLoad(s_labelTexture);
         s_labelStyleBg = new StyleBackground(Background.FromTexture2D(s_labelTexture));
         return true;
@@ -277,7 +283,7 @@ namespace TweaksPP
           {
             // Only entries this code changed are restored; untouched labels are left alone while
             // the setting is off.
-            if (s_swapped.Contains(data)) RestoreCustomizations(__instance, data);
+            if (s_swapped.Contains(data) || s_customized.Contains(data)) RestoreCustomizations(__instance, data);
             continue;
           }
 
@@ -290,6 +296,7 @@ namespace TweaksPP
             if (s_swapped.Contains(data)) RestoreCustomizations(__instance, data);
           }
           else if (!s_swapped.Contains(data)) ApplyImageSwapToData(data);
+          s_customized.Add(data);
 
           // Reapply line width/color (cheap, in case the line is (re)created on render)
           TryCallLineSetWidth(line, lineW);
@@ -399,12 +406,12 @@ namespace TweaksPP
     }
 
     /// <summary>
-    /// Read back the pre-swap inline styles and revert. Also resets panel scale, line width, and area height to vanilla defaults.
+    /// Read back the pre-swap inline styles and revert. Also resets panel scale, line width and color, and area height to vanilla defaults.
     /// </summary>
     private static void RestoreCustomizations(object instance, object data)
     {
-      // Called only for entries in s_swapped; it undoes the swap and resets scale, line width and
-      // label height.
+      // Called only for entries in s_swapped or s_customized; it undoes the swap and resets scale,
+      // line width and color and label height.
       try
       {
         VisualElement icon = GetIconRoot(data);
@@ -461,13 +468,15 @@ namespace TweaksPP
           }
         }
 
-        // Revert line width to vanilla's 0.6
+        // Revert line width and color to vanilla's 0.6 and cyan
         TryCallLineSetWidth(s_dataLineField.GetValue(data), 0.6f);
+        TryCallLineSetColor(s_dataLineField.GetValue(data), s_lineColors[0]);
 
         // Revert area center offset
         AdjustAreaCenter(instance, data, 0f, 0f);
         // Unmarking lets the next enabled frame swap this entry again.
         s_swapped.Remove(data);
+        s_customized.Remove(data);
       }
       catch (System.Exception) { }
     }
