@@ -52,9 +52,16 @@ namespace TweaksPP
             {
                 // A failed resolve is swallowed, so a missing renderer just leaves the feature
                 // off, and the null check below stops before any GameObject is made.
+                TerrainDesignationsRenderer previous = s_renderer;
                 try { s_renderer = resolver.Resolve<TerrainDesignationsRenderer>(); }
                 catch (Exception) { }
                 if (s_renderer == null) return;
+                // A new renderer (another save loaded) gets its own activator on the next frame.
+                if (s_instance != null && s_renderer != previous)
+                {
+                    s_instance._activator = null;
+                    s_instance._lastShow = false;
+                }
 
                 // Only one overlay object is created however often Boot runs. DontDestroyOnLoad
                 // keeps it, and its activator, across scene loads.

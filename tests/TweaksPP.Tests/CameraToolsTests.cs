@@ -425,8 +425,22 @@ namespace TweaksPP.Tests
                 inspector.Deactivate();
                 F.Run(ModHost.FrameSeconds);
                 Assert.False(renderer.IsShown);
+
+                // Another save loaded: its renderer shows the designations.
+                var next = new Mafi.DependencyResolverBuilder().BuildResolver();
+                StackerDesignationOverlay.Boot(next);
+                inspector.SetEntity(new StackerTower(new LayoutEntityProto("Stacker"), new Tile2i(0, 0)));
+                F.Run(ModHost.FrameSeconds);
+                Assert.True(next.Resolve<TerrainDesignationsRenderer>().IsShown);
+                inspector.Deactivate();
+                F.Run(ModHost.FrameSeconds);
+                Assert.False(next.Resolve<TerrainDesignationsRenderer>().IsShown);
             }
-            finally { Ui.SetToggle(inspector, "Designations on/off", false); }
+            finally
+            {
+                StackerDesignationOverlay.Boot(F.Host.Resolver);
+                Ui.SetToggle(inspector, "Designations on/off", false);
+            }
             Assert.False(M.StackerDesignationsEnabled);
         }
 
