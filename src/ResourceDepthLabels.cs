@@ -119,8 +119,7 @@ namespace TweaksPP {
             if (!_cacheBuilt || visChanged) {
                 _lastVisibleSet.Clear();
                 foreach (var p in currentVisible) _lastVisibleSet.Add(p);
-                lock (_dirtyLock) { _dirtyChunks.Clear(); }
-                _hasDirty = false;
+                lock (_dirtyLock) { _dirtyChunks.Clear(); _hasDirty = false; }
                 _dirtyTimer = 0f;
                 RefreshClusters(null);  // null = rebuild all
                 _cacheBuilt = true;
@@ -158,8 +157,8 @@ namespace TweaksPP {
                 }
                 chunksToScan = new HashSet<Chunk2i>(_dirtyChunks);
                 _dirtyChunks.Clear();
+                _hasDirty = false;
             }
-            _hasDirty = false;
             RefreshClusters(chunksToScan);  // incremental
         }
 
@@ -227,9 +226,9 @@ namespace TweaksPP {
                 existingByKey.TryGetValue(fresh.Key, out existing);
 
                 bool shapeSame = existing != null && ChunkSetsEqual(fresh.Chunks, existing.Chunks);
-                bool isDirty = dirty != null && ChunksIntersect(fresh.Chunks, dirty);
+                bool isDirty = dirty == null || ChunksIntersect(fresh.Chunks, dirty);
 
-                // Perfect match: reuse existing data, skip sampling entirely
+                // Perfect match outside a full rebuild: reuse existing data, skip sampling entirely
                 if (existing != null && shapeSame && !isDirty) {
                     reused.Add(existing);
                     newClusters.Add(existing);
@@ -372,7 +371,7 @@ namespace TweaksPP {
                                 float thicknessF = layer.Thickness.Value.ToFloat();
                                 if (tileThick == null) tileThick = new Dictionary<LooseProductProto, (float, int, int, float)>();
                                 if (tileThick.TryGetValue(lp, out var prev))
-                                    tileThick[lp] = (prev.totalThick + thicknessF, prev.hMax, prev.dMax, prev.minThick);
+                                    tileThick[lp] = (prev.totalThick + thicknessF, prev.hMax, Mathf.Min(prev.dMax, depthFloor), prev.minThick);
                                 else
                                     tileThick[lp] = (thicknessF, heightCeil, depthFloor, thickF);
                             }
@@ -697,6 +696,9 @@ namespace TweaksPP {
                     && mr.material != _tickMaterial) {
                     Destroy(mr.material);
                 }
+            }
+            foreach (var mf in go.GetComponentsInChildren<MeshFilter>(true)) {
+                if (mf != null && mf.sharedMesh != null) Destroy(mf.sharedMesh);
             }
             Destroy(go);
         }

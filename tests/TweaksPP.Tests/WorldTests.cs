@@ -358,6 +358,7 @@ namespace TweaksPP.Tests
             var terrain = F.Resolve<TerrainManager>();
             var bars = F.Resolve<ResVisBarsRenderer>();
             var ore = new LooseProductProto("T5Ore");
+            var other = new LooseProductProto("T5Other");
             var rock = new TerrainMaterialProto("T5OreRock", ore);
             for (int y = 128; y < 192; y += 4)
                 for (int x = 128; x < 192; x += 4)
@@ -392,12 +393,27 @@ namespace TweaksPP.Tests
                 Frame();
                 Assert.True(label.activeSelf);
 
+                // Mined down by 2 tiles, then another product shown before the next debounce: the
+                // label is built afresh from the mined terrain and the old one's meshes go with it.
+                Mesh mesh = label.GetComponentsInChildren<MeshFilter>()[0].sharedMesh!;
+                M.ResourceDepthLabelsHeight = 0f;
+                for (int y = 128; y < 192; y += 4)
+                    for (int x = 128; x < 192; x += 4)
+                        terrain.SetColumn(new Tile2i(x, y), new HeightTilesF(8), (rock, new ThicknessTilesF(6)));
+                bars.SetProductVisible(other, true);
+                Frame();
+                Assert.True(label == null);
+                Assert.True(mesh == null);
+                label = GameObject.Find("T++_NodeLabel")!;
+                Assert.Equal(22f + 12f, label.transform.position.y, 3);
+
                 Ui.SetToggle(Tab, "Depth labels over deposits", false);
                 Frame();
                 Assert.True(label == null);
             }
             finally
             {
+                bars.SetProductVisible(other, false);
                 bars.SetProductVisible(ore, false);
                 bars.SetActive(false);
                 Ui.SetToggle(Tab, "Depth labels over deposits", true);
