@@ -380,8 +380,8 @@ internal static class TweaksPPParticles
     {
         try
         {
-            // Prune dead refs before iterating.
-            s_machineCtrls.RemoveWhere(c => c == null);
+            // Prune controllers whose particle systems were destroyed with their building.
+            s_machineCtrls.RemoveWhere(c => c == null || !HasLiveSystem(c));
             foreach (var ctrl in s_machineCtrls) ApplyMachineState(ctrl, emissionEnabled);
         }
         catch (Exception) { }
@@ -391,6 +391,17 @@ internal static class TweaksPPParticles
     {
         try { if (s_dustCtrl != null) ApplyDustState(s_dustCtrl, emissionEnabled); }
         catch (Exception) { }
+    }
+
+    private static bool HasLiveSystem(object ctrl)
+    {
+        var arr = s_machineParticlesField?.GetValue(ctrl) as Array;
+        if (arr == null || s_psDataSystemField == null) return false;
+        foreach (object? data in arr)
+        {
+            if (data != null && s_psDataSystemField.GetValue(data) as ParticleSystem != null) return true;
+        }
+        return false;
     }
 
     private static void ApplyMachineState(object ctrl, bool emissionEnabled)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Mafi;
 using Mafi.Core;
 using Mafi.Core.Buildings.Forestry;
@@ -204,6 +206,11 @@ namespace TweaksPP.Tests
             var dust = new GameObject("dust").AddComponent<ParticleSystem>();
             var machine = new MachineParticlesController(new[] { new ParticleSystemData(smoke, 60f) });
             var vehicles = new DustParticlesController(new GameObject("clonable").AddComponent<ParticleSystem>(), new[] { dust });
+            var demolished = new GameObject("smoke3");
+            var gone = new MachineParticlesController(new[] { new ParticleSystemData(demolished.AddComponent<ParticleSystem>(), 60f) });
+            UnityEngine.Object.Destroy(demolished);
+            var tracked = (HashSet<object>)typeof(M).Assembly.GetType("TweaksPP.TweaksPPParticles")!
+                .GetField("s_machineCtrls", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
             machine.SetWorking(true);
             try
             {
@@ -212,6 +219,8 @@ namespace TweaksPP.Tests
                 Set(NoSmoke, true);
                 Set(NoDust, true);
                 Assert.Equal(0, dust.particleCount); // what was in the air is cleared
+                Assert.DoesNotContain(gone, tracked); // a demolished building's machine is let go
+                Assert.Contains(machine, tracked);
                 machine.RenderUpdate(1f);
                 vehicles.EmitForVehicle(0, 100f, 5);
                 Assert.Equal(0, smoke.particleCount);
