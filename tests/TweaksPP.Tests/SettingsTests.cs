@@ -119,6 +119,12 @@ namespace TweaksPP.Tests
             Assert.True(Overlord.IsPinned);
             InputMgr.HandleEscape();
             Assert.False(Overlord.IsOpen);
+            OverlordHub.Open("Tweaks++", Hud);
+            InputMgr.HandleEscape(); // in the frame that opened it
+            Assert.True(Overlord.IsOpen);
+            _f.Run(ModHost.FrameSeconds);
+            InputMgr.HandleEscape();
+            Assert.False(Overlord.IsOpen);
 
             OpenOverlord();
             _f.Run(ModHost.FrameSeconds);
@@ -217,6 +223,17 @@ namespace TweaksPP.Tests
             Assert.Equal(0, OverlordResize.ExtraWidth);
             Assert.Equal(baseWidth, Width());
             Assert.Contains("width=0", File.ReadAllLines(file));
+
+            // Another element takes the pointer mid-drag: the drag ends with the size reached.
+            _f.Run(ModHost.FrameSeconds);
+            grip.SendEvent(PointerDownEvent.GetPooled(new Vector2(500, 400)));
+            grip.SendEvent(PointerMoveEvent.GetPooled(new Vector2(540, 400)));
+            var other = new VisualElement();
+            other.CapturePointer(0);
+            Assert.False(OverlordResize.IsDragging);
+            Assert.Contains("width=40", File.ReadAllLines(file));
+            other.ReleasePointer(0);
+            grip.SendEvent(PointerDownEvent.GetPooled(new Vector2(540, 400), clickCount: 2));
         }
 
         [Fact]

@@ -195,6 +195,7 @@ namespace CyleRio.Overlord {
                 g.RegisterCallback<PointerDownEvent>(OnPointerDown);
                 g.RegisterCallback<PointerMoveEvent>(OnPointerMove);
                 g.RegisterCallback<PointerUpEvent>(OnPointerUp);
+                g.RegisterCallback<PointerCaptureOutEvent>(OnPointerCaptureOut);
 
                 // Enter and leave only change the dots' alpha; they do not affect drag state.
                 g.RegisterCallback<PointerEnterEvent>(delegate {
@@ -206,8 +207,9 @@ namespace CyleRio.Overlord {
 
                 frame.Add(grip);
                 s_grip = grip;
-                // Reset the shared drag flag every time a fresh grip is attached
-                // so it cannot stay stuck across a hide and re-show.
+                // Reset the pointer id and the shared drag flag every time a fresh
+                // grip is attached so they cannot stay stuck across a hide and re-show.
+                s_pointerId = -1;
                 SetDragActive(false);
                 // A window whose active mod id is null keeps the grip attached but hidden.
                 UpdateGripVisibility(window.ActiveModId);
@@ -269,7 +271,7 @@ namespace CyleRio.Overlord {
             // Stop the camera doing its edge pan while the grip is being
             // dragged, so resizing past the edge of the screen does not slide
             // the camera at the same time. The pointer id is cleared on pointer
-            // up.
+            // up or when the capture is lost.
             if (s_pointerId < 0) {
                 return true;
             }
@@ -393,6 +395,17 @@ namespace CyleRio.Overlord {
             // Then rebuild every mod's tab.
             NotifyHandlers();
             evt.StopPropagation();
+        }
+
+        /// <summary>Capture lost before the button came up (focus change, grip
+        /// detached): the drag ends and the size reached so far is saved.</summary>
+        private static void OnPointerCaptureOut(PointerCaptureOutEvent evt) {
+            if (evt.pointerId != s_pointerId) {
+                return;
+            }
+            s_pointerId = -1;
+            SetDragActive(false);
+            Save();
         }
 
         /// <summary>Set the current size from absolute extra pixels. While the grip

@@ -189,7 +189,8 @@ public class OverlordWindow : Window, IRootEscapeHandler
 
     public bool OnEscape()
     {
-        if (m_escRegistered)
+        // The Esc of the frame that opened the window leaves it open and its handler registered.
+        if (m_escRegistered && Time.frameCount > m_openFrame)
         {
             m_escapeManager.ClearRootEscapeHandler(this);
             m_escRegistered = false;
