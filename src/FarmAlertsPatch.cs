@@ -59,10 +59,19 @@ namespace TweaksPP
                             continue;
                         }
 
-                        bool isNotif =
-                            (inotify != null && inotify.IsAssignableFrom(t))
-                            || t.GetInterfaces().Any(i => i.Name == "INotificationsManager")
-                            || t.Name == "NotificationsManager";
+                        bool isNotif;
+                        try
+                        {
+                            isNotif =
+                                (inotify != null && inotify.IsAssignableFrom(t))
+                                || t.GetInterfaces().Any(i => i.Name == "INotificationsManager")
+                                || t.Name == "NotificationsManager";
+                        }
+                        catch (Exception)
+                        {
+                            // A type that cannot be fully loaded is skipped; the scan goes on.
+                            continue;
+                        }
 
                         if (!isNotif)
                         {

@@ -45,6 +45,7 @@ namespace TweaksPP {
         private sealed class InboundState {
             public int Scan;        // scan counter when the truck was sent to the shipyard
             public bool Started;    // we saw it navigating
+            public Shipyard Target; // the shipyard it was sent to
         }
 
         /// <summary>
@@ -130,8 +131,8 @@ namespace TweaksPP {
                 int id = truck.Id.Value;
                 liveIds.Add(id);
 
-                if (s_inbound.ContainsKey(id)) {
-                    HandleInbound(truck, id, cx, cy, shipyard);
+                if (s_inbound.TryGetValue(id, out InboundState sent)) {
+                    HandleInbound(truck, id, sent.Target.CenterTile.X, sent.Target.CenterTile.Y, sent.Target);
                     continue;
                 }
 
@@ -151,7 +152,7 @@ namespace TweaksPP {
                     truck.DeactivateCannotDeliver();
                     // Recording the current scan starts the give-up clock; Started stays false
                     // until a later scan sees the truck navigating.
-                    s_inbound[id] = new InboundState { Scan = s_scanCounter, Started = false };
+                    s_inbound[id] = new InboundState { Scan = s_scanCounter, Started = false, Target = shipyard };
                 } catch (Exception) { /* best-effort */ }
             }
 

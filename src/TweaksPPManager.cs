@@ -187,6 +187,7 @@ namespace TweaksPP
             public int InitialCount;
             public bool Completed;
             public bool AssignedOnly;
+            public List<Vehicle> Vehicles;
         }
 
         public class OrderTask
@@ -268,7 +269,7 @@ namespace TweaksPP
 
         public void RemoveTask(ScrapTask task)
         {
-            foreach (var v in _vehiclesManager.AllVehicles)
+            foreach (var v in task.Vehicles)
             {
                 var dE = v as DrivingEntity;
                 if (dE == null) continue;
@@ -342,10 +343,11 @@ namespace TweaksPP
             }
 
             int initialCount = toScrap.Count;
+            var scrapped = new List<Vehicle>();
             foreach (var v in toScrap)
             {
                 if (count >= maxAmount) break;
-                if (v.TryRequestScrap()) count++;
+                if (v.TryRequestScrap()) { count++; scrapped.Add(v); }
             }
 
             if (count > 0)
@@ -356,7 +358,8 @@ namespace TweaksPP
                     TotalRequested = count,
                     InitialCount = initialCount,
                     Completed = false,
-                    AssignedOnly = assignedOnly
+                    AssignedOnly = assignedOnly,
+                    Vehicles = scrapped
                 });
             }
 

@@ -225,7 +225,7 @@ namespace TweaksPP
 
                         if (entity is WorldMapVillage village)
                         {
-                            if (!village.IsRepaired || village.IsUnderConstruction)
+                            if (!village.IsRepaired)
                             {
                                 _repairsContent.Add(BuildRepairRow(village, repairCount));
                                 repairCount++;
@@ -235,7 +235,7 @@ namespace TweaksPP
                         }
                         else if (entity is WorldMapMine mine)
                         {
-                            if (!mine.IsRepaired || mine.IsUnderConstruction)
+                            if (!mine.IsRepaired)
                             {
                                 _repairsContent.Add(BuildRepairRow(mine, repairCount));
                                 repairCount++;
@@ -601,7 +601,7 @@ namespace TweaksPP
             var row = MakeEntityRow(index);
             row.Add(new Label(village.DefaultTitle).Width(new Px(220f)).Color(COLOR_WHITE));
 
-            if (!village.IsRepaired)
+            if (!village.IsRepaired && !village.IsUnderConstruction)
             {
                 row.Add(new Label(Loc("Not Repaired")).Width(new Px(130f)).Color(COLOR_RED));
                 row.Add(new Label(Loc("Free")).Width(new Px(220f)).Color(COLOR_GRAY)); 
@@ -616,7 +616,7 @@ namespace TweaksPP
             }
             else if (village.IsUnderConstruction)
             {
-                row.Add(new Label(Loc("Upgrading...")).Width(new Px(130f)).Color(COLOR_YELLOW));
+                row.Add(new Label(Loc(village.IsRepaired ? "Upgrading..." : "Repairing...")).Width(new Px(130f)).Color(COLOR_YELLOW));
                 row.Add(new Label(Loc("--")).Width(new Px(220f)).Color(COLOR_GRAY));
 
                 var cancelButton = new ButtonText(Button.General, Loc("Cancel"), () =>
