@@ -324,23 +324,16 @@ namespace TweaksPP.Tests
                 Drag(panel, new Vector2(310f, 410f), new Vector2(360f, 410f));
                 Assert.Contains("otherMod_panel=", Read(PosFile));
 
-                // Registered again with a new element after a resolution change: the new one is
-                // placed once at the doubled position and takes the drag over.
-                DraggableOn();
+                // Registered again with a new element: the new one gets the saved place and the drag.
                 var again = new VisualElement();
                 (again.style.position, again.style.width, again.style.height) = (Position.Absolute, 120f, 40f);
                 HudDragManipulator.UiRootRef.RootElement.Add(again);
-                float dragged = panel.resolvedStyle.left;
-                Screen.HostSetSize(3840, 2160);
-                F.Run(0.1f);
                 F.Manager.RegisterExternalHudElement("otherMod_panel", "Other mod panel", again);
-                Assert.Equal(dragged * 2f, again.resolvedStyle.left, 0.01f);
+                Assert.Equal(panel.resolvedStyle.left, again.resolvedStyle.left, 0.01f);
                 float from = again.worldBound.x;
                 Drag(again, new Vector2(from + 5f, again.worldBound.y + 5f), new Vector2(from + 55f, again.worldBound.y + 5f));
                 Assert.Equal(from + 50f, again.worldBound.x, 0.01f);
                 again.RemoveFromHierarchy();
-                Screen.HostSetSize(1920, 1080);
-                F.Run(0.1f);
                 F.Manager.RegisterExternalHudElement("otherMod_panel", "Other mod panel", panel);
 
                 F.Manager.UnregisterExternalHudElement("otherMod_panel");

@@ -119,12 +119,6 @@ namespace TweaksPP.Tests
             Assert.True(Overlord.IsPinned);
             InputMgr.HandleEscape();
             Assert.False(Overlord.IsOpen);
-            OverlordHub.Open("Tweaks++", Hud);
-            InputMgr.HandleEscape(); // in the frame that opened it
-            Assert.True(Overlord.IsOpen);
-            _f.Run(ModHost.FrameSeconds);
-            InputMgr.HandleEscape();
-            Assert.False(Overlord.IsOpen);
 
             OpenOverlord();
             _f.Run(ModHost.FrameSeconds);

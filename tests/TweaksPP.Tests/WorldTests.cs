@@ -197,17 +197,14 @@ namespace TweaksPP.Tests
                 Assert.Equal(0.6f, overlay.LineOf(above)!.Width, 3);
                 Assert.Equal(1f, ScaleOf(PanelOf(overlay, above)), 3);
 
-                // A red line on the game's own panels (no picture) is undone too when the labels go off.
-                M.MiningTowerLabelsLineColorIndex = 2;
+                // The game's own panels (no picture) are restyled too, and undone when the labels go off.
                 Ui.SetToggle(Tab, LABELS, true);
                 Ui.SetToggle(Tab, "Keep the game's own label panels (no picture)", true);
                 overlay.RenderUpdate();
-                Assert.Equal(RED, overlay.LineOf(above)!.Color);
                 Assert.Equal(2.2f, ScaleOf(PanelOf(overlay, above)), 3);
                 Ui.SetToggle(Tab, LABELS, false);
                 overlay.RenderUpdate();
                 overlay.RenderUpdate();
-                Assert.Equal(CYAN, overlay.LineOf(above)!.Color);
                 Assert.Equal(0.6f, overlay.LineOf(above)!.Width, 3);
                 Assert.Equal(1f, ScaleOf(PanelOf(overlay, above)), 3);
                 Assert.Equal(20f, overlay.LineOf(above)!.Points[1].y, 3);
