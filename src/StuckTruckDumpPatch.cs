@@ -119,8 +119,6 @@ namespace TweaksPP {
                 return;
             }
 
-            float cx = shipyard.CenterTile.X;
-            float cy = shipyard.CenterTile.Y;
             List<Truck> trucks = s_entitiesManager.GetAllEntitiesOfType<Truck>().ToList();
             HashSet<int> liveIds = new HashSet<int>();
             for (int i = 0; i < trucks.Count; i++) {
