@@ -218,14 +218,18 @@ namespace TweaksPP.Tests
             Assert.Equal(baseWidth, Width());
             Assert.Contains("width=0", File.ReadAllLines(file));
 
-            // Another element takes the pointer mid-drag: the drag ends with the size reached.
+            // Another element takes the pointer mid-drag: the drag ends with the size reached
+            // and every mod's tab is rebuilt, as on release.
             _f.Run(ModHost.FrameSeconds);
+            int rebuilt = 0;
+            OverlordResize.RegisterResizeHandler("OtherMod", () => rebuilt++);
             grip.SendEvent(PointerDownEvent.GetPooled(new Vector2(500, 400)));
             grip.SendEvent(PointerMoveEvent.GetPooled(new Vector2(540, 400)));
             var other = new VisualElement();
             other.CapturePointer(0);
             Assert.False(OverlordResize.IsDragging);
             Assert.Contains("width=40", File.ReadAllLines(file));
+            Assert.Equal(1, rebuilt);
             other.ReleasePointer(0);
             grip.SendEvent(PointerDownEvent.GetPooled(new Vector2(540, 400), clickCount: 2));
         }

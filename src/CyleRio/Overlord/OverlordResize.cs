@@ -398,7 +398,8 @@ namespace CyleRio.Overlord {
         }
 
         /// <summary>Capture lost before the button came up (focus change, grip
-        /// detached): the drag ends and the size reached so far is saved.</summary>
+        /// detached): the drag ends, the size reached so far is saved and every
+        /// mod's tab is rebuilt, as on release.</summary>
         private static void OnPointerCaptureOut(PointerCaptureOutEvent evt) {
             if (evt.pointerId != s_pointerId) {
                 return;
@@ -406,6 +407,10 @@ namespace CyleRio.Overlord {
             s_pointerId = -1;
             SetDragActive(false);
             Save();
+            if (s_window != null) {
+                s_window.ApplySize();
+            }
+            NotifyHandlers();
         }
 
         /// <summary>Set the current size from absolute extra pixels. While the grip
