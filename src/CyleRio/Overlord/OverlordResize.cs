@@ -383,6 +383,22 @@ namespace CyleRio.Overlord {
             }
             // Capture is released before the id is cleared, while the id still matches the event.
             s_grip.RootElement.ReleasePointer(evt.pointerId);
+            EndDrag();
+            evt.StopPropagation();
+        }
+
+        /// <summary>Capture lost before the button came up (focus change, grip
+        /// detached): the drag ends as on release.</summary>
+        private static void OnPointerCaptureOut(PointerCaptureOutEvent evt) {
+            if (evt.pointerId != s_pointerId) {
+                return;
+            }
+            EndDrag();
+        }
+
+        /// <summary>End the drag: the size reached is saved, applied to the
+        /// window and every mod's tab is rebuilt.</summary>
+        private static void EndDrag() {
             s_pointerId = -1;
             SetDragActive(false);
             // Saves the size last stored by Apply, then relays out once more with drag mode off.
@@ -393,23 +409,6 @@ namespace CyleRio.Overlord {
                 s_window.ApplySize();
             }
             // Then rebuild every mod's tab.
-            NotifyHandlers();
-            evt.StopPropagation();
-        }
-
-        /// <summary>Capture lost before the button came up (focus change, grip
-        /// detached): the drag ends, the size reached so far is saved and every
-        /// mod's tab is rebuilt, as on release.</summary>
-        private static void OnPointerCaptureOut(PointerCaptureOutEvent evt) {
-            if (evt.pointerId != s_pointerId) {
-                return;
-            }
-            s_pointerId = -1;
-            SetDragActive(false);
-            Save();
-            if (s_window != null) {
-                s_window.ApplySize();
-            }
             NotifyHandlers();
         }
 
