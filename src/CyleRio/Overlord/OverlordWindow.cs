@@ -166,12 +166,10 @@ public class OverlordWindow : Window, IRootEscapeHandler
     {
         try
         {
-            ButtonText save = new ButtonText(Button.Header, OverlordHub.Tr("Save").AsLoc(), null).Tooltip(OverlordHub.Tr("Save all of this mod's settings (every tab in this window) to a profile you can reload in other games.").AsLoc(), true, false, false)
+            m_saveBtn = new ButtonText(Button.Header, OverlordHub.Tr("Save").AsLoc(), null).Tooltip(OverlordHub.Tr("Save all of this mod's settings (every tab in this window) to a profile you can reload in other games.").AsLoc(), true, false, false)
                 .AttachConfirmationInline(Mafi.Core.Tr.OverwriteSave__Action.AsFormatted, () => OverlordHub.Tr("Overwrite your saved profile with your current settings?").AsLoc(), () => InvokeProfile(true));
-            m_saveBtn = save;
-            ButtonText load = new ButtonText(Button.Header, OverlordHub.Tr("Load").AsLoc(), null).Tooltip(OverlordHub.Tr("Load a saved profile, restoring all of this mod's settings (every tab in this window).").AsLoc(), true, false, false)
+            m_loadBtn = new ButtonText(Button.Header, OverlordHub.Tr("Load").AsLoc(), null).Tooltip(OverlordHub.Tr("Load a saved profile, restoring all of this mod's settings (every tab in this window).").AsLoc(), true, false, false)
                 .AttachConfirmationInline(Mafi.Core.Tr.Continue.AsFormatted, () => OverlordHub.Tr("Load your saved profile? Your current settings will be replaced.").AsLoc(), () => InvokeProfile(false));
-            m_loadBtn = load;
             HeaderButtons.Add(m_loadBtn);
             HeaderButtons.Add(m_saveBtn);
             UpdateProfileButtons();
