@@ -13,7 +13,7 @@ namespace CyleRio.Overlord;
 
 /// <summary>
 /// The ONE shared window for the whole suite (a TabContainer with one tab per mod +
-/// Mafi's native pin flow). The Esc-deferral is kept.
+/// Mafi's native pin flow). The Esc of the frame that opened it does not close it.
 /// </summary>
 public class OverlordWindow : Window, IRootEscapeHandler
 {
