@@ -67,7 +67,7 @@ public static class OverlordHub
         yield return new WaitForSeconds(2.5f);
         try
         {
-            if (AppDomain.CurrentDomain.GetData(HostKey) == (object)hud)
+            if (AppDomain.CurrentDomain.GetData(HostKey) == hud)
             {
                 yield break; // already done for this hud
             }
@@ -203,8 +203,8 @@ public static class OverlordHub
 
     private static bool HostAlive(object hud)
     {
-        return s_hud != null && hud == (object)s_hud
-            && AppDomain.CurrentDomain.GetData(HostKey) == (object)s_hud;
+        return s_hud != null && hud == s_hud
+            && AppDomain.CurrentDomain.GetData(HostKey) == s_hud;
     }
 
     // ---- host-side handlers (always execute in the host's code instance) ----
@@ -271,7 +271,7 @@ public static class OverlordHub
         if (s_window != null || s_hud == null || s_escapeManager == null) { return; }
         List<object[]> entries = AppDomain.CurrentDomain.GetData(RegKey) as List<object[]>;
         if (entries == null) { return; }
-        List<object[]> mine = entries.Where(e => e[3] == (object)s_hud).OrderBy(e => (int)e[1]).ToList();
+        List<object[]> mine = entries.Where(e => e[3] == s_hud).OrderBy(e => (int)e[1]).ToList();
         if (mine.Count == 0) { return; }
         s_window = new OverlordWindow(mine, s_escapeManager);
         s_window.EnablePinning();
