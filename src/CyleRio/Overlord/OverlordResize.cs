@@ -101,7 +101,7 @@ namespace CyleRio.Overlord {
                 // The flag is stored boxed; null before it is first set, or any non-bool value,
                 // counts as not dragging.
                 object active = AppDomain.CurrentDomain.GetData(DragKey);
-                return active is bool && (bool)active;
+                return active is bool dragging && dragging;
             }
         }
 
