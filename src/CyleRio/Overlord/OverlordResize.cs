@@ -432,14 +432,14 @@ namespace CyleRio.Overlord {
             GetPanelSize(out int panelWidth, out int panelHeight);
 
             // The window's base size, with a fallback when there is no window.
-            int panelBaseWidth = s_window != null ? s_window.BaseWidth : 1030;
-            int panelBaseHeight = s_window != null ? s_window.BaseHeight : 1000;
+            int windowBaseWidth = s_window != null ? s_window.BaseWidth : 1030;
+            int windowBaseHeight = s_window != null ? s_window.BaseHeight : 1000;
             // The maximum extra is 94% of the panel minus a margin and the base size, never below
             // 0. Example: panel 1920 wide with base 1030 gives round(1804.8) = 1805, then 1805 -
             // 16 - 1030 = 759; panel 1080 high with base 1000 gives 1015 - 72 - 1000 = -57, so no
             // extra height is allowed.
-            int panelMaxExtraWidth = Math.Max(0, Mathf.RoundToInt(panelWidth * 0.94f) - 16 - panelBaseWidth);
-            int panelMaxExtraHeight = Math.Max(0, Mathf.RoundToInt(panelHeight * 0.94f) - 72 - panelBaseHeight);
+            int panelMaxExtraWidth = Math.Max(0, Mathf.RoundToInt(panelWidth * 0.94f) - 16 - windowBaseWidth);
+            int panelMaxExtraHeight = Math.Max(0, Mathf.RoundToInt(panelHeight * 0.94f) - 72 - windowBaseHeight);
 
             int[] sizes = Current();
             int nextWidth = Mathf.Clamp(extraWidth, 0, panelMaxExtraWidth);
