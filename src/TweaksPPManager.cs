@@ -948,8 +948,8 @@ namespace TweaksPP
             if (lines.Length >= 20) GroundClippingEnabled = bool.Parse(lines[19]);
             if (lines.Length >= 21 && float.TryParse(lines[20], out var vMult)) VehicleSoundMultiplier = Math.Max(1.0f, vMult);
             if (lines.Length >= 22 && float.TryParse(lines[21], out var mMult)) MachineSoundMultiplier = Math.Max(1.0f, mMult);
-            if (lines.Length >= 72 && float.TryParse(lines[71], out var trvMult)) TrainSoundMultiplier = Math.Max(0.0f, Math.Min(1.0f, trvMult));
-            if (lines.Length >= 73 && float.TryParse(lines[72], out var rtMult)) TrainRangeMultiplier = Math.Max(0.1f, Math.Min(1.0f, rtMult));
+            if (lines.Length >= 72 && float.TryParse(lines[71], out var trainVolumeMult)) TrainSoundMultiplier = Math.Max(0.0f, Math.Min(1.0f, trainVolumeMult));
+            if (lines.Length >= 73 && float.TryParse(lines[72], out var trainRangeMult)) TrainRangeMultiplier = Math.Max(0.1f, Math.Min(1.0f, trainRangeMult));
             if (lines.Length >= 74 && bool.TryParse(lines[73], out var dv)) DesignationsVisualEnabled = dv;
             if (lines.Length >= 75 && bool.TryParse(lines[74], out var sd)) StackerDesignationsEnabled = sd;
             if (lines.Length >= 76 && bool.TryParse(lines[75], out var dr)) DisableRainEnabled = dr;
@@ -1022,8 +1022,8 @@ namespace TweaksPP
                 var lines = File.ReadAllLines(ConfigFile);
                 if (lines.Length >= 21 && float.TryParse(lines[20], out var vMult)) VehicleSoundMultiplier = Math.Max(1.0f, vMult);
                 if (lines.Length >= 22 && float.TryParse(lines[21], out var mMult)) MachineSoundMultiplier = Math.Max(1.0f, mMult);
-                if (lines.Length >= 72 && float.TryParse(lines[71], out var trvMult)) TrainSoundMultiplier = Math.Max(0.0f, Math.Min(1.0f, trvMult));
-                if (lines.Length >= 73 && float.TryParse(lines[72], out var trghMult)) TrainRangeMultiplier = Math.Max(0.1f, Math.Min(1.0f, trghMult));
+                if (lines.Length >= 72 && float.TryParse(lines[71], out var trainVolumeMult)) TrainSoundMultiplier = Math.Max(0.0f, Math.Min(1.0f, trainVolumeMult));
+                if (lines.Length >= 73 && float.TryParse(lines[72], out var trainRangeMult)) TrainRangeMultiplier = Math.Max(0.1f, Math.Min(1.0f, trainRangeMult));
                 if (lines.Length >= 39) AllowSteamEnabled = bool.Parse(lines[38]);
                 if (lines.Length >= 71 && bool.TryParse(lines[70], out var allowExhaust)) AllowExhaustEnabled = allowExhaust;
                 if (lines.Length >= 40) AutoShipDeliveryEnabled = bool.Parse(lines[39]);
@@ -1040,8 +1040,8 @@ namespace TweaksPP
         {
             float vMult = VehicleSoundMultiplier;
             float mMult = MachineSoundMultiplier;
-            float trvMult = TrainSoundMultiplier;
-            float trghMult = TrainRangeMultiplier;
+            float trainVolumeMult = TrainSoundMultiplier;
+            float trainRangeMult = TrainRangeMultiplier;
 
             try
             {
@@ -1068,17 +1068,17 @@ namespace TweaksPP
                     var cat = TweaksPPPatches.GetSoundCategory(mb);
                     if (cat == TweaksPPPatches.SoundCategory.Train)
                     {
-                        if (setVolumeMethod != null) setVolumeMethod.Invoke(mb, new object[] { trvMult });
-                        var as2 = audioField.GetValue(mb);
-                        if (as2 != null && maxDistProp != null)
+                        if (setVolumeMethod != null) setVolumeMethod.Invoke(mb, new object[] { trainVolumeMult });
+                        var trainAudio = audioField.GetValue(mb);
+                        if (trainAudio != null && maxDistProp != null)
                         {
-                            int id = ((UnityEngine.Object)as2).GetInstanceID();
+                            int id = ((UnityEngine.Object)trainAudio).GetInstanceID();
                             if (!s_trainBaseMaxDist.TryGetValue(id, out var baseTrainMax))
                             {
-                                baseTrainMax = (float)maxDistProp.GetValue(as2);
+                                baseTrainMax = (float)maxDistProp.GetValue(trainAudio);
                                 s_trainBaseMaxDist[id] = baseTrainMax;
                             }
-                            maxDistProp.SetValue(as2, baseTrainMax * trghMult);
+                            maxDistProp.SetValue(trainAudio, baseTrainMax * trainRangeMult);
                         }
                         continue;
                     }
@@ -1096,7 +1096,7 @@ namespace TweaksPP
                 }
                 s_lastAppliedVehicleMult = vMult;
                 s_lastAppliedMachineMult = mMult;
-                s_lastAppliedTrainMult = trvMult;
+                s_lastAppliedTrainMult = trainVolumeMult;
             }
             catch (Exception) { }
         }
