@@ -1240,23 +1240,23 @@ namespace TweaksPP
             catch (Exception) { return false; }
         }
 
-        private static MethodInfo _areDisconnectedMethod;
-        private static bool _areDisconnectedResolved;
+        private static MethodInfo s_areDisconnectedMethod;
+        private static bool s_areDisconnectedResolved;
         private static bool AreNodesDisconnected(VehiclesConnectivityManager connectivity, VehiclePfNode startNode, VehiclePfNode goalNode)
         {
-            if (!_areDisconnectedResolved)
+            if (!s_areDisconnectedResolved)
             {
-                _areDisconnectedResolved = true;
-                _areDisconnectedMethod = typeof(VehiclesConnectivityManager).GetMethod(
+                s_areDisconnectedResolved = true;
+                s_areDisconnectedMethod = typeof(VehiclesConnectivityManager).GetMethod(
                     "AreDisconnected",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
                     null,
                     new Type[] { typeof(VehiclePfNode), typeof(VehiclePfNode) },
                     null);
             }
-            if (_areDisconnectedMethod == null) return false;
+            if (s_areDisconnectedMethod == null) return false;
 
-            object result = _areDisconnectedMethod.Invoke(connectivity, new object[] { startNode, goalNode });
+            object result = s_areDisconnectedMethod.Invoke(connectivity, new object[] { startNode, goalNode });
             return result is bool b && b;
         }
 
