@@ -455,10 +455,8 @@ namespace TweaksPP
             _hudLayoutManager?.UnregisterExternalHudElement(key);
         }
 
-        private readonly
-            List<(string, string, VisualElement)>
-            _pendingExternalRegistrations
-                = new List<(string, string, VisualElement)>();
+        private readonly List<(string, string, VisualElement)> _pendingExternalRegistrations
+            = new List<(string, string, VisualElement)>();
 
         public void Initialize(MonoBehaviour coroutineHost, OrbitalCameraModel cameraModel)
         {
@@ -845,7 +843,8 @@ namespace TweaksPP
                 DisableShadowsEnabled = false;
                 CustomShadowsEnabled = false;
                 ShadowDistance = 1000f;
-                ShadowQualityLevel = 2;                VehicleSoundMultiplier = 1.0f;
+                ShadowQualityLevel = 2;
+                VehicleSoundMultiplier = 1.0f;
                 MachineSoundMultiplier = 1.0f;
                 TrainSoundMultiplier = 1.0f;
                 TrainRangeMultiplier = 1.0f;
