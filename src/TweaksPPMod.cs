@@ -21,7 +21,7 @@ namespace TweaksPP;
 /// </summary>
 public sealed class TweaksPPMod : IMod, IDisposable
 {
-    private static HarmonyLib.Harmony? m_harmony;
+    private static HarmonyLib.Harmony? s_harmony;
     private static bool s_patchesApplied;
     private static ProtosDb? s_protosDb;
 
@@ -48,36 +48,36 @@ public sealed class TweaksPPMod : IMod, IDisposable
         s_patchesApplied = true;
         ModTranslation.Initialize(Manifest.RootDirectoryPath);
         TweaksPPManager.LoadSoundToggleEarly();
-        m_harmony = new HarmonyLib.Harmony("com.tweaks-plus-plus.mod");
+        s_harmony = new HarmonyLib.Harmony("com.tweaks-plus-plus.mod");
 
-        EscapeHandlerGuard.Apply(m_harmony);
-        TweaksPPPatches.ApplyAll(m_harmony);
-        RecipeDisplayPatch.Apply(m_harmony);
-        PinnedProductsPatch.Apply(m_harmony);
-        PinnedProductsRefresh.Apply(m_harmony);
-        PinnedProductsCompact.Apply(m_harmony);
-        FullscreenWindowOverlayPatch.Apply(m_harmony);
-        PhotoModeHudOverlayPatch.Apply(m_harmony);
-        SteamStoragePatch.Apply(m_harmony);
-        AutoShipDeliveryPatch.Apply(m_harmony);
-        ShipyardCargoExportPatch.Apply(m_harmony);
-        StuckTruckDumpPatch.Apply(m_harmony);
-        StatisticsTotalsPatch.Apply(m_harmony);
-        ConnectorBalancerPatch.Apply(m_harmony);
+        EscapeHandlerGuard.Apply(s_harmony);
+        TweaksPPPatches.ApplyAll(s_harmony);
+        RecipeDisplayPatch.Apply(s_harmony);
+        PinnedProductsPatch.Apply(s_harmony);
+        PinnedProductsRefresh.Apply(s_harmony);
+        PinnedProductsCompact.Apply(s_harmony);
+        FullscreenWindowOverlayPatch.Apply(s_harmony);
+        PhotoModeHudOverlayPatch.Apply(s_harmony);
+        SteamStoragePatch.Apply(s_harmony);
+        AutoShipDeliveryPatch.Apply(s_harmony);
+        ShipyardCargoExportPatch.Apply(s_harmony);
+        StuckTruckDumpPatch.Apply(s_harmony);
+        StatisticsTotalsPatch.Apply(s_harmony);
+        ConnectorBalancerPatch.Apply(s_harmony);
         MiningTowerLabelVanillaPatch.SetModPath(Manifest.RootDirectoryPath);
-        MiningTowerLabelVanillaPatch.ApplyPatches(m_harmony);
-        TweaksPPParticles.Apply(m_harmony);
-        TweaksPPWeather.Apply(m_harmony);
-        BattleScorePanelPatch.Apply(m_harmony);
-        PrePositionMineTrucksPatch.Apply(m_harmony);
-        FarmAlertsPatch.Apply(m_harmony);
-        DesignationVisualPatch.ApplyPatches(m_harmony);
-        StackerDesignationsPatch.ApplyPatches(m_harmony);
-        PlanningBlueprintColorPatch.Apply(m_harmony);
-        MineTowerAreaColorPatch.Apply(m_harmony);
-        MineTowerColorInspectorPatch.ApplyPatches(m_harmony);
-        ShipyardPreloadInspectorPatch.ApplyPatches(m_harmony);
-        BuildDefaultsManager.Apply(m_harmony);
+        MiningTowerLabelVanillaPatch.ApplyPatches(s_harmony);
+        TweaksPPParticles.Apply(s_harmony);
+        TweaksPPWeather.Apply(s_harmony);
+        BattleScorePanelPatch.Apply(s_harmony);
+        PrePositionMineTrucksPatch.Apply(s_harmony);
+        FarmAlertsPatch.Apply(s_harmony);
+        DesignationVisualPatch.ApplyPatches(s_harmony);
+        StackerDesignationsPatch.ApplyPatches(s_harmony);
+        PlanningBlueprintColorPatch.Apply(s_harmony);
+        MineTowerAreaColorPatch.Apply(s_harmony);
+        MineTowerColorInspectorPatch.ApplyPatches(s_harmony);
+        ShipyardPreloadInspectorPatch.ApplyPatches(s_harmony);
+        BuildDefaultsManager.Apply(s_harmony);
     }
 
     public void RegisterDependencies(
@@ -262,8 +262,8 @@ public sealed class TweaksPPMod : IMod, IDisposable
 
     public void Dispose()
     {
-        m_harmony?.UnpatchAll("com.tweaks-plus-plus.mod");
-        m_harmony = null;
+        s_harmony?.UnpatchAll("com.tweaks-plus-plus.mod");
+        s_harmony = null;
         s_patchesApplied = false;
     }
 }
