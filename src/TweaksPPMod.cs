@@ -93,8 +93,7 @@ public sealed class TweaksPPMod : IMod, IDisposable
             {
                 MineTowerProto.MineArea area = tower.Area;
                 var newArea = new MineTowerProto.MineArea(area.Origin, area.InitialSize, 1448.Tiles());
-                object boxed = tower;
-                areaField.SetValue(boxed, newArea);
+                areaField.SetValue(tower, newArea);
             }
         }
     }
