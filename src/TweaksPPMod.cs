@@ -207,11 +207,11 @@ public sealed class TweaksPPMod : IMod, IDisposable
             var toolbarHudType = System.Type.GetType("Mafi.Unity.Ui.Hud.ToolbarHud, Mafi.Unity");
             if (toolbarHudType != null)
             {
-                var resolveGeneric = typeof(DependencyResolver)
+                var resolveByType = typeof(DependencyResolver)
                     .GetMethod("Resolve", new[] { typeof(System.Type) });
-                if (resolveGeneric != null)
+                if (resolveByType != null)
                 {
-                    var hud = resolveGeneric.Invoke(resolver, new object[] { toolbarHudType });
+                    var hud = resolveByType.Invoke(resolver, new object[] { toolbarHudType });
                     if (hud != null)
                         manager.HudLayout?.SetToolbarHudInstance(hud);
                 }
@@ -226,11 +226,11 @@ public sealed class TweaksPPMod : IMod, IDisposable
             var weatherType = System.Type.GetType("Mafi.Unity.Weather.WeatherController, Mafi.Unity");
             if (weatherType != null)
             {
-                var resolveGeneric = typeof(DependencyResolver)
+                var resolveByType = typeof(DependencyResolver)
                     .GetMethod("Resolve", new[] { typeof(System.Type) });
-                if (resolveGeneric != null)
+                if (resolveByType != null)
                 {
-                    var controller = resolveGeneric.Invoke(resolver, new object[] { weatherType });
+                    var controller = resolveByType.Invoke(resolver, new object[] { weatherType });
                     if (controller != null)
                         TweaksPPWeather.RegisterWeatherController(controller);
                 }
@@ -244,11 +244,11 @@ public sealed class TweaksPPMod : IMod, IDisposable
             var cameraCtrlType = System.Type.GetType("Mafi.Unity.Camera.CameraController, Mafi.Unity");
             if (cameraCtrlType != null)
             {
-                var resolveGeneric = typeof(DependencyResolver)
+                var resolveByType = typeof(DependencyResolver)
                     .GetMethod("Resolve", new[] { typeof(System.Type) });
-                if (resolveGeneric != null)
+                if (resolveByType != null)
                 {
-                    var cameraCtrl = resolveGeneric.Invoke(resolver, new object[] { cameraCtrlType });
+                    var cameraCtrl = resolveByType.Invoke(resolver, new object[] { cameraCtrlType });
                     if (cameraCtrl != null)
                         TweaksPPRenderState.RegisterCameraController(cameraCtrl);
                 }
