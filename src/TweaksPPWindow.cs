@@ -203,10 +203,9 @@ namespace TweaksPP
             }
             foreach (var (key, label) in elements)
             {
-                string k = key;
-                Row row = Stepper(c, label, () => _manager.GetElementScale(k), v => _manager.SetElementScale(k, (int)v),
+                Row row = Stepper(c, label, () => _manager.GetElementScale(key), v => _manager.SetElementScale(key, (int)v),
                     -50f, 100f, 5f, v => (v > 0 ? "+" : "") + v + " %");
-                ToggleRow(row, "Hide", _manager.IsElementHidden(k), v => _manager.SetElementHidden(k, v));
+                ToggleRow(row, "Hide", _manager.IsElementHidden(key), v => _manager.SetElementHidden(key, v));
             }
 
             HudLayoutManager layout = _manager.HudLayout;
@@ -214,11 +213,10 @@ namespace TweaksPP
             Header(c, "Notification tabs");
             foreach (var (key, label) in layout.GetNotifTabEntries())
             {
-                string k = key;
-                Stepper(c, ModTranslation.GetFmt("{0}: height", ModTranslation.Get(label)), () => layout.GetNotifTabHeight(k),
-                    v => layout.SetNotifTabHeight(k, (int)v), 200f, 1400f, 20f, v => v + " px");
-                Stepper(c, ModTranslation.GetFmt("{0}: width", ModTranslation.Get(label)), () => layout.GetNotifTabWidth(k),
-                    v => layout.SetNotifTabWidth(k, (int)v), 300f, 1000f, 20f, v => v + " px");
+                Stepper(c, ModTranslation.GetFmt("{0}: height", ModTranslation.Get(label)), () => layout.GetNotifTabHeight(key),
+                    v => layout.SetNotifTabHeight(key, (int)v), 200f, 1400f, 20f, v => v + " px");
+                Stepper(c, ModTranslation.GetFmt("{0}: width", ModTranslation.Get(label)), () => layout.GetNotifTabWidth(key),
+                    v => layout.SetNotifTabWidth(key, (int)v), 300f, 1000f, 20f, v => v + " px");
             }
         }
 
@@ -270,9 +268,8 @@ namespace TweaksPP
             }
 
             Header(c, "Order new vehicles");
-            foreach (DrivingEntityProto p in _manager.GetOrderableVehicleProtos())
+            foreach (DrivingEntityProto proto in _manager.GetOrderableVehicleProtos())
             {
-                DrivingEntityProto proto = p;
                 Row row = ItemRow(c, proto.Strings.Name.TranslatedString);
                 row.Add(Btn("Order", () => { _manager.OrderNewVehiclesOfType(proto, Amount()); RebuildPage(VEHICLES_TAB); }));
                 row.Add(Btn("Replace with this", () => { _replaceTarget = proto; ShowReplacement(); }));
@@ -312,9 +309,8 @@ namespace TweaksPP
 
             Header(c, "New mine towers");
             c.Add(new Label(Loc("The products picked here replace a new tower's dump and notify products; with none picked the game's own stay.")).Color(COLOR_GRAY));
-            foreach (var p in BuildDefaultsManager.DumpableOptions())
+            foreach (var product in BuildDefaultsManager.DumpableOptions())
             {
-                var product = p;
                 Row row = ItemRow(c, product.Strings.Name.TranslatedString);
                 ToggleRow(row, "Dump", BuildDefaultsManager.DumpIds.Contains(product.Id.Value), v =>
                 {
@@ -395,15 +391,13 @@ namespace TweaksPP
                 _manager.UpdateScrapTasks();
                 _manager.UpdateOrderTasks();
                 _vehicleTasks.Clear();
-                foreach (TweaksPPManager.ScrapTask t in _manager.ScrapTasks)
+                foreach (TweaksPPManager.ScrapTask task in _manager.ScrapTasks)
                 {
-                    TweaksPPManager.ScrapTask task = t;
                     TaskRow(ModTranslation.GetFmt("Scrapping {0} x {1}", task.TotalRequested, task.Proto.Strings.Name.TranslatedString),
                         task.Completed, () => _manager.RemoveTask(task));
                 }
-                foreach (TweaksPPManager.OrderTask t in _manager.OrderTasks)
+                foreach (TweaksPPManager.OrderTask task in _manager.OrderTasks)
                 {
-                    TweaksPPManager.OrderTask task = t;
                     TaskRow(ModTranslation.GetFmt("Ordered {0} x {1}", task.TotalOrdered, task.Proto.Strings.Name.TranslatedString),
                         task.Completed, () => _manager.RemoveOrderTask(task));
                 }
