@@ -167,7 +167,7 @@ namespace TweaksPP
 			int childPct = _savedScales.TryGetValue(childKey, out var c) ? c : 0;
 
 			// A reparented child is not affected by the parent scale
-			bool isManual = _manipulators.TryGetValue(childKey, out var mgr) && mgr.IsReparented;
+			bool isReparented = _manipulators.TryGetValue(childKey, out var manipulator) && manipulator.IsReparented;
 
 			if (parentPct == 0 && childPct == 0)
 			{
@@ -180,7 +180,7 @@ namespace TweaksPP
 
 			// Inside the parent: divide out the parent scale
 			// Reparented: use the child scale as is
-			float visual = isManual ? childS : (childS / parentS);
+			float visual = isReparented ? childS : (childS / parentS);
 			child.style.scale = new StyleScale(new Scale(new Vector2(visual, visual)));
 		}
 
@@ -344,13 +344,13 @@ namespace TweaksPP
 			{
 				_externalHudRegistry.Remove(key);
 
-				if (_manipulators.TryGetValue(key, out var mgr))
+				if (_manipulators.TryGetValue(key, out var manipulator))
 				{
-					mgr.CancelDrag();
+					manipulator.CancelDrag();
 					// Remove our manipulator from this target
-					var target = mgr.target;
+					var target = manipulator.target;
 					if (target != null)
-						target.RemoveManipulator(mgr);
+						target.RemoveManipulator(manipulator);
 					_manipulators.Remove(key);
 				}
 				_scalableElements.Remove(key);
