@@ -644,9 +644,9 @@ namespace TweaksPP
 				if (row == null) return;
 
 				// Get the UiComponent's RootElement
-				var rowComp = row.GetType().GetProperty("RootElement",
+				var rootProp = row.GetType().GetProperty("RootElement",
 					BindingFlags.Public | BindingFlags.Instance);
-				var rowRoot = rowComp?.GetValue(row) as VisualElement;
+				var rowRoot = rootProp?.GetValue(row) as VisualElement;
 				if (rowRoot == null) return;
 
 				// Walk up from the button row to find the toolbar container:
@@ -672,12 +672,12 @@ namespace TweaksPP
 		{
 			var field = typeof(HudController).GetField("m_notificationsHud", flags);
 			if (field == null) return null;
-			var val = field.GetValue(_hudController);
-			if (val == null) return null;
-			var tcf = val.GetType().GetField("m_tabsColumn", BindingFlags.NonPublic | BindingFlags.Instance);
-			if (tcf == null) return null;
-			var col = tcf.GetValue(val);
-			return col?.GetType().GetProperty("RootElement", BindingFlags.Public | BindingFlags.Instance)?.GetValue(col) as UnityEngine.UIElements.VisualElement;
+			var notificationsHud = field.GetValue(_hudController);
+			if (notificationsHud == null) return null;
+			var tabsColumnField = notificationsHud.GetType().GetField("m_tabsColumn", BindingFlags.NonPublic | BindingFlags.Instance);
+			if (tabsColumnField == null) return null;
+			var tabsColumn = tabsColumnField.GetValue(notificationsHud);
+			return tabsColumn?.GetType().GetProperty("RootElement", BindingFlags.Public | BindingFlags.Instance)?.GetValue(tabsColumn) as UnityEngine.UIElements.VisualElement;
 		}
 
 		private void ApplyNotifTabHeights(BindingFlags flags)
@@ -1157,8 +1157,8 @@ namespace TweaksPP
 				var tlComp = tlField?.GetValue(_hudController) as Mafi.Unity.UiToolkit.Component.UiComponent;
 				var notifField = typeof(HudController).GetField("m_notificationsButtons", flags);
 				var notifComp = notifField?.GetValue(_hudController) as Mafi.Unity.UiToolkit.Component.UiComponent;
-				var rPanel = typeof(HudController).GetField("m_researchPanel", flags);
-				var rComp = rPanel?.GetValue(_hudController) as Mafi.Unity.UiToolkit.Component.UiComponent;
+				var rField = typeof(HudController).GetField("m_researchPanel", flags);
+				var rComp = rField?.GetValue(_hudController) as Mafi.Unity.UiToolkit.Component.UiComponent;
 
 				if (tlComp?.RootElement == null || notifComp?.RootElement == null) return;
 
