@@ -20,7 +20,7 @@ namespace TweaksPP {
     // Hides the HUD drag overlay while the UI is hidden or a fullscreen UI is open, and shows it again afterwards.
     internal class TweaksHudOverlayGuard : MonoBehaviour {
         private UiRoot _uiRoot;
-        private FieldInfo _containers;
+        private FieldInfo _containersField;
         private MemberInfo _rootElementMember;
         /// <summary>
         /// Null until the first evaluation, so the first LateUpdate always applies visibility;
@@ -36,7 +36,7 @@ namespace TweaksPP {
         public void Begin(UiRoot uiRoot) {
             _uiRoot = uiRoot;
             if (uiRoot != null) {
-                _containers = uiRoot.GetType().GetField("m_containers", BindingFlags.NonPublic | BindingFlags.Instance);
+                _containersField = uiRoot.GetType().GetField("m_containers", BindingFlags.NonPublic | BindingFlags.Instance);
             }
         }
 
@@ -60,10 +60,10 @@ namespace TweaksPP {
         // Detection via UiRoot.m_containers: only containers with Order 0 or -2000 are considered; one counts as
         // fullscreen when a visible child of its root element covers most of that root.
         private bool FullscreenUiOpen() {
-            if (_containers == null || _uiRoot == null) {
+            if (_containersField == null || _uiRoot == null) {
                 return false;
             }
-            IDictionary containers = _containers.GetValue(_uiRoot) as IDictionary;
+            IDictionary containers = _containersField.GetValue(_uiRoot) as IDictionary;
             if (containers == null) {
                 return false;
             }
