@@ -109,15 +109,15 @@ namespace TweaksPP
                 return false;
             }
 
-            string? ns = w.GetType().FullName;
-            if (ns == null)
+            string? typeName = w.GetType().FullName;
+            if (typeName == null)
             {
                 return false;
             }
 
-            return ns == "Mafi.Unity.Ui.World.WorldMapWindow"
-                || ns == "Mafi.Unity.Ui.Research.ResearchWindow"
-                || ns.StartsWith("Mafi.Unity.Ui.SpaceProgram.", StringComparison.Ordinal);
+            return typeName == "Mafi.Unity.Ui.World.WorldMapWindow"
+                || typeName == "Mafi.Unity.Ui.Research.ResearchWindow"
+                || typeName.StartsWith("Mafi.Unity.Ui.SpaceProgram.", StringComparison.Ordinal);
         }
     }
 }
