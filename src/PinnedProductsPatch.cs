@@ -14,23 +14,23 @@ namespace TweaksPP {
     /// off, the vanilla layout runs unchanged.
     /// </summary>
     public static class PinnedProductsPatch {
-        private static FieldInfo _productsColumnField;
-        private static MethodInfo _setColumnsMethod;
-        private static FieldInfo _childrenField;
-        private static FieldInfo _columnsField;
-        private static MethodInfo _altBgMethod;
-        private static MethodInfo _validateLayoutMethod;
-        private static object _lastInstance;
-        private static readonly object[] _oneColumnArgs = new object[] { 1 };
+        private static FieldInfo s_productsColumnField;
+        private static MethodInfo s_setColumnsMethod;
+        private static FieldInfo s_childrenField;
+        private static FieldInfo s_columnsField;
+        private static MethodInfo s_altBgMethod;
+        private static MethodInfo s_validateLayoutMethod;
+        private static object s_lastInstance;
+        private static readonly object[] s_oneColumnArgs = new object[] { 1 };
 
         public static void Apply(Harmony harmony) {
             var hudType = typeof(PinnedProductsHud);
             if (hudType == null) return;
 
-            _validateLayoutMethod = hudType.GetMethod("validateLayout",
+            s_validateLayoutMethod = hudType.GetMethod("validateLayout",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            if (_validateLayoutMethod != null) {
-                harmony.Patch(_validateLayoutMethod, prefix: new HarmonyMethod(
+            if (s_validateLayoutMethod != null) {
+                harmony.Patch(s_validateLayoutMethod, prefix: new HarmonyMethod(
                     typeof(PinnedProductsPatch), nameof(ValidateLayoutPrefix)));
             }
 
@@ -41,24 +41,24 @@ namespace TweaksPP {
                     typeof(PinnedProductsPatch), nameof(OnGeometryChangedPrefix)));
             }
 
-            _productsColumnField = hudType.GetField("m_productsColumn",
+            s_productsColumnField = hudType.GetField("m_productsColumn",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            if (_productsColumnField != null) {
-                var reorderableType = _productsColumnField.FieldType;
-                _setColumnsMethod = reorderableType.GetMethod("SetColumns",
+            if (s_productsColumnField != null) {
+                var reorderableType = s_productsColumnField.FieldType;
+                s_setColumnsMethod = reorderableType.GetMethod("SetColumns",
                     BindingFlags.Instance | BindingFlags.Public);
-                _childrenField = reorderableType.GetField("m_children",
+                s_childrenField = reorderableType.GetField("m_children",
                     BindingFlags.Instance | BindingFlags.NonPublic);
-                _columnsField = reorderableType.GetField("m_columns",
+                s_columnsField = reorderableType.GetField("m_columns",
                     BindingFlags.Instance | BindingFlags.NonPublic);
             }
 
-            _altBgMethod = hudType.GetMethod("alternateChildrenBackground",
+            s_altBgMethod = hudType.GetMethod("alternateChildrenBackground",
                 BindingFlags.Instance | BindingFlags.NonPublic);
         }
 
         public static bool ValidateLayoutPrefix(object __instance) {
-            _lastInstance = __instance;
+            s_lastInstance = __instance;
             PinnedProductsSortPatch.CaptureHud(__instance);
             PinnedProductsBarColors.CaptureHud(__instance);
             PinnedProductsCompact.CaptureHud(__instance);
@@ -76,7 +76,7 @@ namespace TweaksPP {
         }
 
         public static bool OnGeometryChangedPrefix(object __instance) {
-            _lastInstance = __instance;
+            s_lastInstance = __instance;
             PinnedProductsSortPatch.CaptureHud(__instance);
             PinnedProductsBarColors.CaptureHud(__instance);
             PinnedProductsCompact.CaptureHud(__instance);
@@ -95,10 +95,10 @@ namespace TweaksPP {
 
         private static void ForceOneColumn(object instance) {
             try {
-                if (_productsColumnField == null || _setColumnsMethod == null) return;
-                var reorderable = _productsColumnField.GetValue(instance);
+                if (s_productsColumnField == null || s_setColumnsMethod == null) return;
+                var reorderable = s_productsColumnField.GetValue(instance);
                 if (reorderable == null) return;
-                _setColumnsMethod.Invoke(reorderable, _oneColumnArgs);
+                s_setColumnsMethod.Invoke(reorderable, s_oneColumnArgs);
             } catch (Exception) { }
         }
 
@@ -131,35 +131,35 @@ namespace TweaksPP {
         /// </summary>
         public static void ApplyNow() {
             try {
-                if (_lastInstance == null) return;
+                if (s_lastInstance == null) return;
                 if (TweaksPPManager.PinnedSingleColumnEnabled) {
-                    ForceOneColumn(_lastInstance);
+                    ForceOneColumn(s_lastInstance);
                     return;
                 }
                 if (TweaksPPManager.PinnedTwentyPerColumnEnabled) {
-                    ApplyTwentyPerColumn(_lastInstance);
+                    ApplyTwentyPerColumn(s_lastInstance);
                     return;
                 }
-                RestoreVanillaLayout(_lastInstance);
+                RestoreVanillaLayout(s_lastInstance);
             } catch (Exception) { }
         }
 
         private static object GetReorderable(object instance) {
-            if (instance == null || _productsColumnField == null || _setColumnsMethod == null) return null;
-            if (_childrenField == null || _columnsField == null) return null;
-            return _productsColumnField.GetValue(instance);
+            if (instance == null || s_productsColumnField == null || s_setColumnsMethod == null) return null;
+            if (s_childrenField == null || s_columnsField == null) return null;
+            return s_productsColumnField.GetValue(instance);
         }
 
         private static void DistributeTwentyPerColumn(object hud, object reorderable) {
-            var children = _childrenField.GetValue(reorderable) as Lyst<UiComponent>;
+            var children = s_childrenField.GetValue(reorderable) as Lyst<UiComponent>;
             if (children == null) return;
             int itemCount = children.Count;
             int perColumn = Math.Max(10, Math.Min(35, TweaksPPManager.PinnedPerColumnLimit));
             int columnCount = Math.Max(1, Math.Min(4, (itemCount + perColumn - 1) / perColumn));
 
-            _setColumnsMethod.Invoke(reorderable, new object[] { columnCount });
+            s_setColumnsMethod.Invoke(reorderable, new object[] { columnCount });
 
-            var columns = _columnsField.GetValue(reorderable) as Lyst<Column>;
+            var columns = s_columnsField.GetValue(reorderable) as Lyst<Column>;
             if (columns == null || columns.Count == 0) return;
 
             for (int i = 0; i < itemCount; i++) {
@@ -170,7 +170,7 @@ namespace TweaksPP {
                 columns[colIdx].Add(child);
             }
 
-            _altBgMethod?.Invoke(hud, null);
+            s_altBgMethod?.Invoke(hud, null);
         }
 
         /// <summary>
@@ -178,12 +178,12 @@ namespace TweaksPP {
         /// the options are turned off while the panel is still visible.
         /// </summary>
         private static void RestoreVanillaLayout(object instance) {
-            if (_productsColumnField == null || _setColumnsMethod == null) return;
-            var reorderable = _productsColumnField.GetValue(instance);
+            if (s_productsColumnField == null || s_setColumnsMethod == null) return;
+            var reorderable = s_productsColumnField.GetValue(instance);
             if (reorderable == null) return;
 
-            _setColumnsMethod.Invoke(reorderable, _oneColumnArgs);
-            _validateLayoutMethod?.Invoke(instance, null);
+            s_setColumnsMethod.Invoke(reorderable, s_oneColumnArgs);
+            s_validateLayoutMethod?.Invoke(instance, null);
         }
     }
 }
