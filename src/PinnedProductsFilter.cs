@@ -14,7 +14,7 @@ namespace TweaksPP {
     public static class PinnedProductsFilter {
         private const double GREEN_THRESHOLD = 60.0;
 
-        private static readonly List<KeyValuePair<PinnedProductsHud.PinnedProductRow, double>> s_tmp =
+        private static readonly List<KeyValuePair<PinnedProductsHud.PinnedProductRow, double>> s_rowFills =
             new List<KeyValuePair<PinnedProductsHud.PinnedProductRow, double>>();
 
         private static readonly HashSet<PinnedProductsHud.PinnedProductRow> s_visible =
@@ -61,16 +61,16 @@ namespace TweaksPP {
                     return;
                 }
 
-                s_tmp.Clear();
+                s_rowFills.Clear();
                 foreach (var row in rows) {
-                    s_tmp.Add(new KeyValuePair<PinnedProductsHud.PinnedProductRow, double>(row, GetFillPercent(row)));
+                    s_rowFills.Add(new KeyValuePair<PinnedProductsHud.PinnedProductRow, double>(row, GetFillPercent(row)));
                 }
-                s_tmp.Sort((a, b) => a.Value.CompareTo(b.Value));
+                s_rowFills.Sort((a, b) => a.Value.CompareTo(b.Value));
 
                 int limit = Math.Max(10, Math.Min(35, TweaksPPManager.PinnedLowOnlyLimit));
                 s_visible.Clear();
                 int kept = 0;
-                foreach (var kv in s_tmp) {
+                foreach (var kv in s_rowFills) {
                     if (kv.Value <= GREEN_THRESHOLD && kept < limit) {
                         s_visible.Add(kv.Key);
                         kept++;
