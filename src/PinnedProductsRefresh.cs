@@ -183,11 +183,11 @@ namespace TweaksPP
             foreach (ProductStats stats in s_productsManager!.ProductStats)
             {
                 if (stats?.Product == null) { continue; }
-                long storedInFd = stats.StoredAvailableQuantity.Value;
-                if (storedInFd == 0L) { continue; }
-                int safe = storedInFd > int.MaxValue ? int.MaxValue
-                         : storedInFd < int.MinValue ? int.MinValue
-                         : (int)storedInFd;
+                long storedAvailable = stats.StoredAvailableQuantity.Value;
+                if (storedAvailable == 0L) { continue; }
+                int safe = storedAvailable > int.MaxValue ? int.MaxValue
+                         : storedAvailable < int.MinValue ? int.MinValue
+                         : (int)storedAvailable;
                 stats.StoredAvailableQuantityChange(new Quantity(-safe), false);
             }
         }
