@@ -16,7 +16,7 @@ namespace TweaksPP
         private float _soundTimer = 0f;
 
         // Refreshes keybinds, the stuck-truck dump toggle and the primary shipyard every 2s.
-        private float _hqGreyTimer = 0f;
+        private float _periodicRefreshTimer = 0f;
 
         private float _pinnedSortTimer = 0f;
         // Re-scans the pinned products bar: 5s for the first run, then
@@ -71,10 +71,10 @@ namespace TweaksPP
                 TweaksPPManager.ApplySoundMultipliers();
             }
 
-            _hqGreyTimer += Time.deltaTime;
-            if (_hqGreyTimer >= 2f)
+            _periodicRefreshTimer += Time.deltaTime;
+            if (_periodicRefreshTimer >= 2f)
             {
-                _hqGreyTimer = 0f;
+                _periodicRefreshTimer = 0f;
                 KeybindReader.Refresh();
                 Window?.RefreshStuckTruckDumpToggle();
                 Manager.CapturePrimaryShipyard();
