@@ -146,7 +146,7 @@ namespace TweaksPP
         /// alt, command and Windows keys; any of them in a combo is treated as a modifier rather
         /// than the main key.
         /// </summary>
-        private static bool IsMod(KeyCode k)
+        private static bool IsModifier(KeyCode k)
         {
             return k >= KeyCode.RightShift && k <= KeyCode.AltGr;
         }
@@ -256,7 +256,7 @@ namespace TweaksPP
                 if (part.Length == 0 || part == "None") continue;
                 KeyCode k;
                 if (!Enum.TryParse(part, out k)) continue;
-                if (IsMod(k)) mods.Add(k);
+                if (IsModifier(k)) mods.Add(k);
                 else main = k;
             }
             if (main == KeyCode.None) return false;
