@@ -291,7 +291,7 @@ namespace TweaksPP
             // Queries are suppressed in the frame stored under this key and the one after: with a
             // stored 100, frames 100 and 101 return false, and frame 102 is checked normally.
             var cap = AppDomain.CurrentDomain.GetData("CyleRio_KeybindCapturingFrame");
-            if (cap is int && Time.frameCount - (int)cap <= 1) return false;
+            if (cap is int capturingFrame && Time.frameCount - capturingFrame <= 1) return false;
             if (!s_initialized) Refresh();
             // The enum name of defaultKey is the fallback combo, and ComboDown parses it back into
             // the same key.
@@ -302,7 +302,7 @@ namespace TweaksPP
         public static bool IsComboDown(string id, string defaultCombo)
         {
             var cap = AppDomain.CurrentDomain.GetData("CyleRio_KeybindCapturingFrame");
-            if (cap is int && Time.frameCount - (int)cap <= 1) return false;
+            if (cap is int capturingFrame && Time.frameCount - capturingFrame <= 1) return false;
             if (!s_initialized) Refresh();
             if (ComboDown(ComboFor(id, defaultCombo))) return true;
             return ComboDown(SecondaryFor(id));
@@ -311,7 +311,7 @@ namespace TweaksPP
         public static bool HeldCombo(string id, string defaultCombo)
         {
             var cap = AppDomain.CurrentDomain.GetData("CyleRio_KeybindCapturingFrame");
-            if (cap is int && Time.frameCount - (int)cap <= 1) return false;
+            if (cap is int capturingFrame && Time.frameCount - capturingFrame <= 1) return false;
             if (!s_initialized) Refresh();
             if (ComboHeld(ComboFor(id, defaultCombo))) return true;
             var sec = SecondaryFor(id);
