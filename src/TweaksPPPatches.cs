@@ -247,43 +247,43 @@ namespace TweaksPP
 
         // ── TerrainDesignationController: prefix on computeDesignationEnd takes the end tile without clamping ──
 
-        private static FieldInfo _areaEndFieldCached;
+        private static FieldInfo s_areaEndField;
 
         private static bool ComputeDesignationEnd_Prefix(object __instance, Tile2i endTile, ref bool __result)
         {
             if (!TweaksPPManager.UnlimitedDesignationsEnabled) return true;
 
             // Cache the private FieldInfo on first use
-            if (_areaEndFieldCached == null)
+            if (s_areaEndField == null)
             {
                 var type = Type.GetType("Mafi.Unity.Ui.Controllers.Designations.TerrainDesignationController, Mafi.Unity");
-                _areaEndFieldCached = type?.GetField("m_areaEnd",
+                s_areaEndField = type?.GetField("m_areaEnd",
                     BindingFlags.NonPublic | BindingFlags.Instance);
             }
-            if (_areaEndFieldCached == null) return true;
+            if (s_areaEndField == null) return true;
 
-            if ((Tile2i)_areaEndFieldCached.GetValue(__instance) == endTile)
+            if ((Tile2i)s_areaEndField.GetValue(__instance) == endTile)
             {
                 __result = false;
                 return false;
             }
 
-            _areaEndFieldCached.SetValue(__instance, endTile);
+            s_areaEndField.SetValue(__instance, endTile);
             __result = true;
             return false;
         }
 
         // ── Quick-remove on drag for area-demolish ──
 
-        private static FieldInfo _qrInputSchedulerField;
-        private static MethodInfo _qrScheduleGeneric;
+        private static FieldInfo s_inputSchedulerField;
+        private static MethodInfo s_scheduleInputCmdMethod;
 
         private static void PatchQuickRemoveOnDemolish(Harmony harmony)
         {
             var handlerType = TweaksReflection.GetTypeOrWarn("Mafi.Unity.Ui.Controllers.Tools.DeleteEntityInputController, Mafi.Unity", "Tweaks++ quick-remove on demolish drag");
             if (handlerType == null) return;
 
-            _qrInputSchedulerField = handlerType.GetField("m_inputScheduler",
+            s_inputSchedulerField = handlerType.GetField("m_inputScheduler",
                 BindingFlags.Instance | BindingFlags.NonPublic);
 
             var schedMethod = handlerType.GetMethod("scheduleCommand",
@@ -310,26 +310,26 @@ namespace TweaksPP
 
                 var entityId = (Mafi.Core.EntityId)entityIdField.GetValue(cmd);
 
-                if (_qrInputSchedulerField == null) return;
-                var scheduler = _qrInputSchedulerField.GetValue(__instance);
+                if (s_inputSchedulerField == null) return;
+                var scheduler = s_inputSchedulerField.GetValue(__instance);
                 if (scheduler == null) return;
 
                 // Cache the generic method definition
-                if (_qrScheduleGeneric == null)
+                if (s_scheduleInputCmdMethod == null)
                 {
                     foreach (var m in scheduler.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
                     {
                         if (m.Name == "ScheduleInputCmd" && m.IsGenericMethodDefinition)
                         {
-                            _qrScheduleGeneric = m;
+                            s_scheduleInputCmdMethod = m;
                             break;
                         }
                     }
                 }
-                if (_qrScheduleGeneric == null) return;
+                if (s_scheduleInputCmdMethod == null) return;
 
                 var quickRemove = new Mafi.Core.Entities.Static.QuickRemoveFromEntityCmd(entityId);
-                _qrScheduleGeneric.MakeGenericMethod(typeof(Mafi.Core.Entities.Static.QuickRemoveFromEntityCmd)).Invoke(scheduler, new object[] { quickRemove });
+                s_scheduleInputCmdMethod.MakeGenericMethod(typeof(Mafi.Core.Entities.Static.QuickRemoveFromEntityCmd)).Invoke(scheduler, new object[] { quickRemove });
             }
             catch (Exception) { }
         }
