@@ -14,15 +14,15 @@ namespace TweaksPP
         private const string FEATURE_RAIN   = "Tweaks++ disable rain";
 
         // Stored weather controller instance; reused to re-apply state on demand.
-        private static object _weatherCtrl;
-        private static FieldInfo _fogControllerField;
-        private static FieldInfo _skyboxControllerField;
-        private static FieldInfo _currentWeatherField;
-        private static FieldInfo _weatherManagerField;
-        private static MethodInfo _setFogIntensity;
-        private static MethodInfo _setFogColor;
-        private static MethodInfo _setCloudsEnabled;
-        private static MethodInfo _setRainIntensity;
+        private static object s_weatherCtrl;
+        private static FieldInfo s_fogControllerField;
+        private static FieldInfo s_skyboxControllerField;
+        private static FieldInfo s_currentWeatherField;
+        private static FieldInfo s_weatherManagerField;
+        private static MethodInfo s_setFogIntensity;
+        private static MethodInfo s_setFogColor;
+        private static MethodInfo s_setCloudsEnabled;
+        private static MethodInfo s_setRainIntensity;
 
         public static void Apply(Harmony harmony)
         {
@@ -117,25 +117,25 @@ namespace TweaksPP
         public static void RegisterWeatherController(object weatherCtrl)
         {
             if (weatherCtrl == null) return;
-            _weatherCtrl = weatherCtrl;
+            s_weatherCtrl = weatherCtrl;
             try
             {
                 Type t = weatherCtrl.GetType();
-                _fogControllerField     = t.GetField("m_fogController",     BindingFlags.NonPublic | BindingFlags.Instance);
-                _skyboxControllerField  = t.GetField("m_skyboxController",  BindingFlags.NonPublic | BindingFlags.Instance);
-                _currentWeatherField    = t.GetField("m_currentWeather",    BindingFlags.NonPublic | BindingFlags.Instance);
-                _weatherManagerField    = t.GetField("m_weatherManager",    BindingFlags.NonPublic | BindingFlags.Instance);
-                _setRainIntensity        = t.GetMethod("setRainIntensity",   BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(float) }, null);
-                _setCloudsEnabled        = t.GetMethod("SetCloudsEnabled",   BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(bool) }, null);
+                s_fogControllerField     = t.GetField("m_fogController",     BindingFlags.NonPublic | BindingFlags.Instance);
+                s_skyboxControllerField  = t.GetField("m_skyboxController",  BindingFlags.NonPublic | BindingFlags.Instance);
+                s_currentWeatherField    = t.GetField("m_currentWeather",    BindingFlags.NonPublic | BindingFlags.Instance);
+                s_weatherManagerField    = t.GetField("m_weatherManager",    BindingFlags.NonPublic | BindingFlags.Instance);
+                s_setRainIntensity        = t.GetMethod("setRainIntensity",   BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(float) }, null);
+                s_setCloudsEnabled        = t.GetMethod("SetCloudsEnabled",   BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(bool) }, null);
 
                 // Cache inner-controller methods so the re-apply path can
                 // invoke them without walking Type each time.
-                object fogCtrl = _fogControllerField?.GetValue(weatherCtrl);
+                object fogCtrl = s_fogControllerField?.GetValue(weatherCtrl);
                 if (fogCtrl != null)
                 {
-                    _setFogIntensity = fogCtrl.GetType().GetMethod("SetFogIntensity",
+                    s_setFogIntensity = fogCtrl.GetType().GetMethod("SetFogIntensity",
                         BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(float) }, null);
-                    _setFogColor     = fogCtrl.GetType().GetMethod("SetFogColor",
+                    s_setFogColor     = fogCtrl.GetType().GetMethod("SetFogColor",
                         BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(Color) }, null);
                 }
             }
@@ -149,12 +149,12 @@ namespace TweaksPP
         // toggle overrides at set-time.
         public static void RefreshNow()
         {
-            if (_weatherCtrl == null) return;
+            if (s_weatherCtrl == null) return;
             try
             {
                 // Re-apply the current weather's fog values — the prefixes
                 // will override the actual values.
-                object surface = _currentWeatherField?.GetValue(_weatherCtrl);
+                object surface = s_currentWeatherField?.GetValue(s_weatherCtrl);
                 if (surface != null)
                 {
                     FieldInfo graphicsField = surface.GetType().GetField("Graphics",
@@ -167,13 +167,13 @@ namespace TweaksPP
                         FieldInfo fogColorField = graphics.GetType().GetField("FogColor",
                             BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 
-                        object fogCtrl = _fogControllerField?.GetValue(_weatherCtrl);
-                        if (fogCtrl != null && fogIntensityField != null && _setFogIntensity != null)
+                        object fogCtrl = s_fogControllerField?.GetValue(s_weatherCtrl);
+                        if (fogCtrl != null && fogIntensityField != null && s_setFogIntensity != null)
                         {
                             float val = (float)fogIntensityField.GetValue(graphics);
-                            _setFogIntensity.Invoke(fogCtrl, new object[] { val });
+                            s_setFogIntensity.Invoke(fogCtrl, new object[] { val });
                         }
-                        if (fogCtrl != null && fogColorField != null && _setFogColor != null)
+                        if (fogCtrl != null && fogColorField != null && s_setFogColor != null)
                         {
                             object fogColor = fogColorField.GetValue(graphics);
                             MethodInfo asColor = fogColor.GetType().GetMethod("AsColor",
@@ -181,28 +181,28 @@ namespace TweaksPP
                             if (asColor != null)
                             {
                                 Color c = (Color)asColor.Invoke(fogColor, null);
-                                _setFogColor.Invoke(fogCtrl, new object[] { c });
+                                s_setFogColor.Invoke(fogCtrl, new object[] { c });
                             }
                         }
                     }
                 }
 
                 // Clouds: enable or disable the clouds according to the toggle.
-                _setCloudsEnabled?.Invoke(_weatherCtrl, new object[] { !TweaksPPManager.DisableCloudsEnabled });
+                s_setCloudsEnabled?.Invoke(s_weatherCtrl, new object[] { !TweaksPPManager.DisableCloudsEnabled });
 
                 // Rain: push current or zero rain intensity.
-                if (_setRainIntensity != null)
+                if (s_setRainIntensity != null)
                 {
                     if (TweaksPPManager.DisableRainEnabled)
                     {
-                        _setRainIntensity.Invoke(_weatherCtrl, new object[] { 0f });
+                        s_setRainIntensity.Invoke(s_weatherCtrl, new object[] { 0f });
                     }
                     else
                     {
                         float rain;
                         if (TryGetCurrentRainIntensity(out rain))
                         {
-                            _setRainIntensity.Invoke(_weatherCtrl, new object[] { rain });
+                            s_setRainIntensity.Invoke(s_weatherCtrl, new object[] { rain });
                         }
                     }
                 }
@@ -273,7 +273,7 @@ namespace TweaksPP
             rain = 0f;
             try
             {
-                object weatherManager = _weatherManagerField?.GetValue(_weatherCtrl);
+                object weatherManager = s_weatherManagerField?.GetValue(s_weatherCtrl);
                 if (weatherManager == null) return false;
                 PropertyInfo rainProp = weatherManager.GetType().GetProperty("RainIntensity",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
