@@ -154,12 +154,12 @@ namespace TweaksPP
             {
                 // Re-apply the current weather's fog values — the prefixes
                 // will override the actual values.
-                object surface = s_currentWeatherField?.GetValue(s_weatherCtrl);
-                if (surface != null)
+                object currentWeather = s_currentWeatherField?.GetValue(s_weatherCtrl);
+                if (currentWeather != null)
                 {
-                    FieldInfo graphicsField = surface.GetType().GetField("Graphics",
+                    FieldInfo graphicsField = currentWeather.GetType().GetField("Graphics",
                         BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                    object graphics = graphicsField?.GetValue(surface);
+                    object graphics = graphicsField?.GetValue(currentWeather);
                     if (graphics != null)
                     {
                         FieldInfo fogIntensityField = graphics.GetType().GetField("FogIntensity",
@@ -170,8 +170,8 @@ namespace TweaksPP
                         object fogCtrl = s_fogControllerField?.GetValue(s_weatherCtrl);
                         if (fogCtrl != null && fogIntensityField != null && s_setFogIntensity != null)
                         {
-                            float val = (float)fogIntensityField.GetValue(graphics);
-                            s_setFogIntensity.Invoke(fogCtrl, new object[] { val });
+                            float fogIntensity = (float)fogIntensityField.GetValue(graphics);
+                            s_setFogIntensity.Invoke(fogCtrl, new object[] { fogIntensity });
                         }
                         if (fogCtrl != null && fogColorField != null && s_setFogColor != null)
                         {
@@ -278,12 +278,12 @@ namespace TweaksPP
                 PropertyInfo rainProp = weatherManager.GetType().GetProperty("RainIntensity",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 if (rainProp == null) return false;
-                object perf = rainProp.GetValue(weatherManager);
-                if (perf == null) return false;
-                MethodInfo toFloat = perf.GetType().GetMethod("ToFloat",
+                object rainPercent = rainProp.GetValue(weatherManager);
+                if (rainPercent == null) return false;
+                MethodInfo toFloat = rainPercent.GetType().GetMethod("ToFloat",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 if (toFloat == null) return false;
-                rain = (float)toFloat.Invoke(perf, null);
+                rain = (float)toFloat.Invoke(rainPercent, null);
                 return true;
             }
             catch (Exception)
