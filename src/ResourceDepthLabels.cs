@@ -361,8 +361,8 @@ namespace TweaksPP {
                             if (mat == bedrock) break;
                             var lp = mat.MinedProduct;
                             if (lp != null && !s_productFallbackColor.ContainsKey(lp)) {
-                                var cu = mat.Graphics.Color;
-                                s_productFallbackColor[lp] = new Color(cu.R, cu.G, cu.B, 1f);
+                                var materialColor = mat.Graphics.Color;
+                                s_productFallbackColor[lp] = new Color(materialColor.R, materialColor.G, materialColor.B, 1f);
                             }
                             if (lp != null && _allTerrainProducts.Contains(lp)) {
                                 int heightCeil = hCeil - occYf.Value.ToIntFloored();
@@ -450,8 +450,8 @@ namespace TweaksPP {
         private static Color ResolveTint(LooseProductProto lp) {
             var gfx = lp.Graphics;
             if (gfx != null && gfx.ResourcesVizColor.IsNotEmpty) {
-                var up = gfx.ResourcesVizColor;
-                Color c = new Color(up.R / 255f, up.G / 255f, up.B / 255f, 1f);
+                var vizColor = gfx.ResourcesVizColor;
+                Color c = new Color(vizColor.R / 255f, vizColor.G / 255f, vizColor.B / 255f, 1f);
                 float lum = c.r * 0.299f + c.g * 0.587f + c.b * 0.114f;
                 if (lum < 0.18f) {
                     float boost = 0.18f / Mathf.Max(lum, 0.01f);
@@ -646,9 +646,9 @@ namespace TweaksPP {
             if (string.IsNullOrEmpty(path)) return null;
             Sprite cached;
             if (s_iconCache.TryGetValue(path, out cached) && cached != null) return cached;
-            Sprite fallbackResult = _assetsDb.GetSharedSprite(path);
-            s_iconCache[path] = fallbackResult;
-            return fallbackResult;
+            Sprite sprite = _assetsDb.GetSharedSprite(path);
+            s_iconCache[path] = sprite;
+            return sprite;
         }
 
         private Material CreateFillMaterial(Color tint) {
@@ -664,9 +664,9 @@ namespace TweaksPP {
         }
 
         private static Texture2D CreateGradientTexture(Color topColor, Color botColor) {
-            int ck = topColor.GetHashCode() ^ botColor.GetHashCode() << 16;
+            int cacheKey = topColor.GetHashCode() ^ botColor.GetHashCode() << 16;
             Texture2D cached;
-            if (s_gradientCache.TryGetValue(ck, out cached) && cached != null) return cached;
+            if (s_gradientCache.TryGetValue(cacheKey, out cached) && cached != null) return cached;
             int w = 1, h = 32;
             Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Clamp; tex.filterMode = FilterMode.Bilinear;
@@ -679,7 +679,7 @@ namespace TweaksPP {
                 tex.SetPixel(0, y, c);
             }
             tex.Apply();
-            s_gradientCache[ck] = tex;
+            s_gradientCache[cacheKey] = tex;
             return tex;
         }
 
