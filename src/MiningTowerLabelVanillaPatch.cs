@@ -260,7 +260,7 @@ namespace TweaksPP
         // Grab the camera once per pass.
         UnityEngine.Camera camera = UnityEngine.Camera.main;
         // One argument array is reused for every indexer call instead of allocating one per entry.
-        object[] indexer = new object[1];
+        object[] indexArgs = new object[1];
         // With zero damping or no main camera, compensation is skipped and effScale stays equal to
         // scale.
         bool zoomActive = zoomDamping > 0f && camera != null;
@@ -268,8 +268,8 @@ namespace TweaksPP
 
         for (int i = 0; i < count; i++)
         {
-          indexer[0] = i;
-          object data = s_listIndexerProp.GetValue(list, indexer);
+          indexArgs[0] = i;
+          object data = s_listIndexerProp.GetValue(list, indexArgs);
           if (data == null) continue;
           object tower = s_dataTowerField.GetValue(data);
           if (!IsMineTower(tower)) continue;
@@ -457,10 +457,10 @@ namespace TweaksPP
         s_originalIconWidth.Remove(data);
 
         // Revert scale to vanilla: identity scale.
-        object panelData = s_dataPanelField.GetValue(data);
-        if (panelData != null)
+        object panel = s_dataPanelField.GetValue(data);
+        if (panel != null)
         {
-          VisualElement root = GetRoot(panelData);
+          VisualElement root = GetRoot(panel);
           if (root != null)
           {
             // Identity scale returns the panel to its unscaled size.
