@@ -132,7 +132,7 @@ namespace TweaksPP {
                     return;
                 }
 
-                float s = Mathf.Max(0.01f, TweaksPPManager.MiningTowerLabelsScale);
+                float scale = Mathf.Max(0.01f, TweaksPPManager.MiningTowerLabelsScale);
                 float areaHeight = TweaksPPManager.MiningTowerLabelsAreaHeight;
 
                 s_seenThisFrame.Clear();
@@ -162,7 +162,7 @@ namespace TweaksPP {
                     label.transform.position = anchor;
                     // Face the main camera plane.
                     label.transform.rotation = camera.transform.rotation;
-                    label.transform.localScale = new Vector3(s, s, s);
+                    label.transform.localScale = new Vector3(scale, scale, scale);
                 }
 
                 // Tear down labels for towers that are gone (deleted, deconstructed, etc.)
