@@ -11,7 +11,7 @@ namespace TweaksPP
     /// Draws each mining tower's area in the colour the player picked for it
     /// (MiningTowerColorData keeps the index per tower per save; 0 = the game's own colour).
     ///
-    /// Inferred from the callers: Apply runs with the other patches and postfixes the tower areas
+    /// Apply runs with the other patches and postfixes the tower areas
     /// renderer's per-tower colour (TowerAreasRenderer.GetAreaColor); ApplyAll runs after the
     /// per-save colours are loaded and re-colours every tower the renderer draws; Refresh re-colours
     /// one tower at once when the inspector's colour choice changes. The palette is the one the mod

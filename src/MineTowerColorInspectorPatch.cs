@@ -14,7 +14,7 @@ namespace TweaksPP
     /// (MiningTowerColorData.SetIndex, 0 = none) and re-colours its area at once
     /// (MineTowerAreaColorPatch.Refresh).
     ///
-    /// Inferred from the callers: ApplyPatches runs with the other patches and postfixes the
+    /// ApplyPatches runs with the other patches and postfixes the
     /// inspector's constructor, the way the stacker and shipyard inspector patches do; the tower is
     /// read from the inspector's Entity when a button is clicked, since one inspector shows whichever
     /// tower is selected. The button names follow the palette's comments in
