@@ -9,8 +9,8 @@ namespace TweaksPP
     {
         private const string FEATURE_CLIP = "Tweaks++ ground clip override";
 
-        private static object _camCtrl;
-        private static FieldInfo _skipClipField;
+        private static object s_camCtrl;
+        private static FieldInfo s_skipClipField;
 
         // Camera controller whose m_skipTerrainClipCheckOverride field holds
         // the ground clip override.
@@ -19,8 +19,8 @@ namespace TweaksPP
             if (camCtrl == null) return;
             try
             {
-                _camCtrl = camCtrl;
-                _skipClipField = camCtrl.GetType().GetField(
+                s_camCtrl = camCtrl;
+                s_skipClipField = camCtrl.GetType().GetField(
                     "m_skipTerrainClipCheckOverride",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
             }
@@ -31,14 +31,14 @@ namespace TweaksPP
 
         public static void Apply()
         {
-            if (_camCtrl == null
-                || _skipClipField == null)
+            if (s_camCtrl == null
+                || s_skipClipField == null)
             {
                 return;
             }
             try
             {
-                _skipClipField.SetValue(_camCtrl, TweaksPPManager.GroundClippingEnabled);
+                s_skipClipField.SetValue(s_camCtrl, TweaksPPManager.GroundClippingEnabled);
             }
             catch (Exception)
             {
