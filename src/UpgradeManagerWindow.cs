@@ -214,14 +214,14 @@ namespace TweaksPP
                 int upgradeCount = 0;
                 int settlementCount = 0;
 
-                foreach (var located in _worldMapManager.Map.Locations)
+                foreach (var location in _worldMapManager.Map.Locations)
                 {
-                    if (located.State != WorldMapLocationState.Explored)
+                    if (location.State != WorldMapLocationState.Explored)
                         continue;
 
-                    if (!located.Entity.IsNone)
+                    if (!location.Entity.IsNone)
                     {
-                        var entity = located.Entity.Value;
+                        var entity = location.Entity.Value;
 
                         if (entity is WorldMapVillage village)
                         {
@@ -467,8 +467,8 @@ namespace TweaksPP
                     return;
                 }
 
-                bool delivered = ShipyardPreloadManager.RequestDelivery(shipyard, _selectedProduct, amount);
-                if (delivered)
+                bool started = ShipyardPreloadManager.RequestDelivery(shipyard, _selectedProduct, amount);
+                if (started)
                 {
                     _preloadStatus.Value(LocDyn(ModTranslation.GetFmt("Trucks are on the way with {0} {1}", amount, _selectedProduct.Strings.Name.TranslatedString)));
                     _preloadStatus.Color(COLOR_GREEN);
