@@ -502,7 +502,7 @@ namespace TweaksPP
                     long stored;
                     try
                     {
-                        stored = Convert.ToInt64(stats.StoredAvailableQuantity.Value);
+                        stored = stats.StoredAvailableQuantity.Value;
                     }
                     catch (Exception)
                     {
