@@ -16,9 +16,9 @@ public static class ShipyardCargoExportPatch
         if (s_applied) return;
         try
         {
-            Type stripped = typeof(Shipyard).GetNestedType("StoredCargoPriorityProvider", BindingFlags.Public | BindingFlags.NonPublic);
-            if (stripped == null) return;
-            MethodInfo method = stripped.GetMethod("GetOutputPriority", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            Type providerType = typeof(Shipyard).GetNestedType("StoredCargoPriorityProvider", BindingFlags.Public | BindingFlags.NonPublic);
+            if (providerType == null) return;
+            MethodInfo method = providerType.GetMethod("GetOutputPriority", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             if (method == null) return;
 
             harmony.Patch(method, postfix: new HarmonyMethod(typeof(ShipyardCargoExportPatch), nameof(GetOutputPriorityPostfix)));
