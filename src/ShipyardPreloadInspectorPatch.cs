@@ -24,7 +24,7 @@ public static class ShipyardPreloadInspectorPatch
     private static void CtorPostfix(ShipyardInspector __instance)
     {
         try {
-            ShipyardInspector inspector = (ShipyardInspector) __instance;
+            ShipyardInspector inspector = __instance;
             Mafi.Unity.UiToolkit.Library.ButtonText preLoad = new(
                 Mafi.Unity.UiToolkit.Library.Button.General,
                 Loc("Pre load"),
