@@ -39,7 +39,7 @@ public static class ShipyardPreloadInspectorPatch
     }
 
     private static LocStrFormatted Loc(string text) {
-        string val = ModTranslation.Get(text);
-        return LocalizationManager.CreateAlreadyLocalizedStr("TPP_SPI_" + val.GetHashCode().ToString("X"), val).AsFormatted;
+        string translated = ModTranslation.Get(text);
+        return LocalizationManager.CreateAlreadyLocalizedStr("TPP_SPI_" + translated.GetHashCode().ToString("X"), translated).AsFormatted;
     }
 }
