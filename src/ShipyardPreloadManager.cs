@@ -82,7 +82,7 @@ public static class ShipyardPreloadManager
         private void DeserializeData(BlobReader reader) {}
     }
 
-    private static FieldInfo s_vbrField;
+    private static FieldInfo s_vehicleBuffersRegistryField;
     private static FieldInfo s_cargoDictField;
     private static FieldInfo s_worldEntityConstructBuffersField;
     private static MethodInfo s_getOrCreateCargoBufferForMethod;
@@ -414,9 +414,9 @@ public static class ShipyardPreloadManager
     {
         try
         {
-            if (s_vbrField == null)
-                s_vbrField = typeof(Shipyard).GetField("m_vehicleBuffersRegistry", BindingFlags.Instance | BindingFlags.NonPublic);
-            return s_vbrField?.GetValue(shipyard) as IVehicleBuffersRegistry;
+            if (s_vehicleBuffersRegistryField == null)
+                s_vehicleBuffersRegistryField = typeof(Shipyard).GetField("m_vehicleBuffersRegistry", BindingFlags.Instance | BindingFlags.NonPublic);
+            return s_vehicleBuffersRegistryField?.GetValue(shipyard) as IVehicleBuffersRegistry;
         }
         catch { return null; }
     }
