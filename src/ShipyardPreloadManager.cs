@@ -181,9 +181,9 @@ public static class ShipyardPreloadManager
                 bag = new Dictionary<string, int>();
                 s_targets[entityId] = bag;
             }
-            int cur = bag.TryGetValue(productId, out int existing) ? existing : 0;
+            int currentTarget = bag.TryGetValue(productId, out int existing) ? existing : 0;
             int currentQty = buf.Quantity.Value;
-            bag[productId] = Math.Max(cur, currentQty) + addQuantity;
+            bag[productId] = Math.Max(currentTarget, currentQty) + addQuantity;
 
             s_bufferKeys[buf] = new BufferKey { EntityId = entityId, ProductId = productId };
             s_promoted[buf] = shipyard;
