@@ -66,7 +66,7 @@ namespace TweaksPP
         public static List<ProductProto> DumpableOptions()
         {
             var list = new List<ProductProto>();
-            if ((object)s_protosDb == null) return list;
+            if (s_protosDb == null) return list;
             foreach (var p in s_protosDb.All<Mafi.Core.Products.LooseProductProto>())
             {
                 if (p.CanBeOnTerrain)
@@ -79,7 +79,7 @@ namespace TweaksPP
         public static List<ProductProto> Resolve(IEnumerable<string> ids)
         {
             var result = new List<ProductProto>();
-            if ((object)s_protosDb == null) return result;
+            if (s_protosDb == null) return result;
             foreach (string id in ids)
             {
                 foreach (var p in s_protosDb.All<Mafi.Core.Products.LooseProductProto>())
