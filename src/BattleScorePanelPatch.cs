@@ -66,12 +66,11 @@ namespace TweaksPP
 
                 panel.BodyAdd(row);
 
-                object fmRef = fleetManager;
-                scoreDisplay.Value(ReadBattleScore(fmRef).ToString().AsLoc());
+                scoreDisplay.Value(ReadBattleScore(fleetManager).ToString().AsLoc());
 
                 panel.Schedule
                     .Execute(delegate {
-                        scoreDisplay.Value(ReadBattleScore(fmRef).ToString().AsLoc());
+                        scoreDisplay.Value(ReadBattleScore(fleetManager).ToString().AsLoc());
                     })
                     .Every(1000);
             }
