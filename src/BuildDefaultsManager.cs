@@ -196,17 +196,17 @@ namespace TweaksPP
                 if (!File.Exists(file)) return;
                 foreach (string raw in File.ReadAllLines(file))
                 {
-                    string l = raw == null ? string.Empty : raw.Trim();
-                    int eq = l.IndexOf('=');
+                    string line = raw == null ? string.Empty : raw.Trim();
+                    int eq = line.IndexOf('=');
                     if (eq <= 0) continue;
-                    string key   = l.Substring(0, eq);
-                    string value = l.Substring(eq + 1);
+                    string key   = line.Substring(0, eq);
+                    string value = line.Substring(eq + 1);
                     if (key == "dump" || key == "notify")
                     {
                         var target = key == "dump" ? s_dumpIds : s_notifyIds;
-                        foreach (var raw2 in value.Split(','))
+                        foreach (var rawId in value.Split(','))
                         {
-                            string id = raw2.Trim();
+                            string id = rawId.Trim();
                             if (id.Length > 0 && !target.Contains(id))
                                 target.Add(id);
                         }
