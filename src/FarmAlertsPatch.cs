@@ -239,22 +239,22 @@ namespace TweaksPP
                     }
                 }
 
-                object? ob = null;
+                object? outputBuffers = null;
                 if (s_farmOutputBuffersProp != null)
                 {
-                    ob = s_farmOutputBuffersProp.GetValue(farm);
+                    outputBuffers = s_farmOutputBuffersProp.GetValue(farm);
                 }
                 else if (s_outputBuffersInterfaceProp != null)
                 {
-                    ob = s_outputBuffersInterfaceProp.GetValue(farm);
+                    outputBuffers = s_outputBuffersInterfaceProp.GetValue(farm);
                 }
 
-                if (ob == null)
+                if (outputBuffers == null)
                 {
                     return -1;
                 }
 
-                if (ob is IEnumerable en)
+                if (outputBuffers is IEnumerable en)
                 {
                     int n = 0;
                     foreach (var _ in en)
