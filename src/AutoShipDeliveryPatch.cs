@@ -10,8 +10,7 @@ namespace TweaksPP
     /// Sends the player's ship on its own to a world map mine as soon as the mine has cargo
     /// waiting, without the player sending it.
     ///
-    /// Inferred from the setting (AutoShipDeliveryEnabled) and from SetDependencies being handed the
-    /// world map and the traveling fleet: Apply postfixes WorldMapMine.ProduceCargo; the postfix finds the
+    /// Apply postfixes WorldMapMine.ProduceCargo; the postfix finds the
     /// mine's location on the world map and asks the fleet manager to send the fleet there
     /// (TravelingFleetManager.TrySendFleetTo, which refuses while the fleet is already under way).
     /// The postfix reads the setting, so it takes effect at once, whichever save it was set in.

@@ -10,8 +10,7 @@ namespace TweaksPP
     /// Swaps the two sides of a recipe's display, so the outputs are shown where the inputs were
     /// and the other way round.
     ///
-    /// Inferred from the setting (RecipeDisplaySwapEnabled) and from LoadProfile's status text
-    /// ("recipe display ... applies after a save reload"): the prefix on
+    /// The prefix on
     /// RecipeDisplay.SetRecipe(inputs, outputs) reads the setting when a display is filled, so
     /// displays built after a change (or a reload) show it; it swaps the two sides it is handed.
     /// </summary>

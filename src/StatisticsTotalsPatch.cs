@@ -11,8 +11,8 @@ namespace TweaksPP
     /// Keeps each product's stored-total statistics (ProductStats.StoredQuantityTotalStats) at the
     /// product's current stored total.
     ///
-    /// Inferred from its place next to PinnedProductsRefresh, which changes the stored quantities
-    /// without notifying the statistics and then feeds the total into them once: this postfix on
+    /// PinnedProductsRefresh changes the stored quantities
+    /// without notifying the statistics and then feeds the total into them once; this postfix on
     /// ProductStats.StoredAvailableQuantityChange does the same after every change, adding the
     /// current total when the statistics' latest value differs from it. It has no setting.
     /// </summary>

@@ -11,7 +11,7 @@ namespace TweaksPP
     /// <summary>
     /// Lets fluid storages hold steam (AllowSteamEnabled) and exhaust (AllowExhaustEnabled).
     ///
-    /// Inferred from the callers and the comment "one-time vanilla proto patch": Apply, run with
+    /// Apply, run with
     /// the other patches, only resolves the storage proto's set of products it may hold
     /// (StorageProto.m_allowedProducts); PatchProducts, run once at load when either setting is
     /// on, adds the steam and/or exhaust products (found by their proto id) to that set on every
