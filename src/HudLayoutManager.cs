@@ -541,12 +541,12 @@ namespace TweaksPP
 
 				foreach (var col in statusBarComp.AllChildren)
 				{
-					int count = 0, realGroups = 0;
-					foreach (var child in col.AllChildren) { count++; if (child.AllChildren.Any()) realGroups++; }
+					int count = 0;
+					foreach (var child in col.AllChildren) count++;
 					if (count == 0) { g++; continue; } // empty column
 
 					// The same rule as AttachStatusBarSubSections, so both use the same keys
-					if (realGroups >= 2)
+					if (CountRealGroups(col) >= 2)
 					{
 						// Multi-element column — each element is a separate group
 						int idx = 0;
@@ -1279,16 +1279,7 @@ namespace TweaksPP
 
 					if (subChildCount > 0)
 					{
-						// Count real sub-groups (children that have children of their own)
-						int realGroups = 0;
-						foreach (var card in col.AllChildren)
-						{
-							int cardSubCount = 0;
-							foreach (var cardSub in card.AllChildren) cardSubCount++;
-							if (cardSubCount > 0) realGroups++;
-						}
-
-						if (realGroups >= 2)
+						if (CountRealGroups(col) >= 2)
 						{
 							int cardIdx = 0;
 							foreach (var card in col.AllChildren)
@@ -1310,6 +1301,12 @@ namespace TweaksPP
 					AttachElement(statusBar.RootElement, "m_statusBar");
 			}
 			catch (Exception) { }
+		}
+
+		/// <summary>Real sub-groups of a status bar column: children that have children of their own.</summary>
+		private static int CountRealGroups(Mafi.Unity.UiToolkit.Component.UiComponent column)
+		{
+			return column.AllChildren.Count(card => card.AllChildren.Any());
 		}
 
 		private void AttachToolbarFromVisualTree()
