@@ -305,9 +305,7 @@ namespace TweaksPP
 				// Drag manipulator — a new element for the key takes it over from the old one
 				if (_enabled && _manipulators.TryGetValue(key, out var old) && old.target != element)
 				{
-					old.CancelDrag();
-					old.target?.RemoveManipulator(old);
-					_manipulators.Remove(key);
+					DetachManipulator(key);
 				}
 				if (_enabled && !_manipulators.ContainsKey(key))
 				{
@@ -344,20 +342,26 @@ namespace TweaksPP
 			{
 				_externalHudRegistry.Remove(key);
 
-				if (_manipulators.TryGetValue(key, out var manipulator))
-				{
-					manipulator.CancelDrag();
-					// Remove our manipulator from this target
-					var target = manipulator.target;
-					if (target != null)
-						target.RemoveManipulator(manipulator);
-					_manipulators.Remove(key);
-				}
+				DetachManipulator(key);
 				_scalableElements.Remove(key);
 				for (int i = _discoveredElements.Count - 1; i >= 0; i--)
 					if (_discoveredElements[i].key == key) _discoveredElements.RemoveAt(i);
 			}
 			catch (Exception) { }
+		}
+
+		/// <summary>Cancel the drag of the key's manipulator and take it off its element.</summary>
+		private void DetachManipulator(string key)
+		{
+			if (_manipulators.TryGetValue(key, out var manipulator))
+			{
+				manipulator.CancelDrag();
+				// Remove our manipulator from this target
+				var target = manipulator.target;
+				if (target != null)
+					target.RemoveManipulator(manipulator);
+				_manipulators.Remove(key);
+			}
 		}
 
 		public void ResetAllPositions()
