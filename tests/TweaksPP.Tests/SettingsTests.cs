@@ -206,9 +206,12 @@ namespace TweaksPP.Tests
             grip.SendEvent(PointerDownEvent.GetPooled(new Vector2(500, 400)));
             grip.SendEvent(PointerMoveEvent.GetPooled(new Vector2(560, 380)));
             Assert.True(OverlordResize.IsDragging);
+            int rebuilt = 0;
+            OverlordResize.RegisterResizeHandler("OtherMod", () => rebuilt++);
             grip.SendEvent(PointerUpEvent.GetPooled(new Vector2(560, 380)));
 
             Assert.False(OverlordResize.IsDragging);
+            Assert.Equal(1, rebuilt); // every mod's tab is rebuilt once on release
             Assert.Equal((60, 0), (OverlordResize.ExtraWidth, OverlordResize.ExtraHeight));
             Assert.Equal(baseWidth + 60, Width());
             Assert.Contains("width=60", File.ReadAllLines(file));
@@ -221,8 +224,7 @@ namespace TweaksPP.Tests
             // Another element takes the pointer mid-drag: the drag ends with the size reached
             // and every mod's tab is rebuilt, as on release.
             _f.Run(ModHost.FrameSeconds);
-            int rebuilt = 0;
-            OverlordResize.RegisterResizeHandler("OtherMod", () => rebuilt++);
+            rebuilt = 0;
             grip.SendEvent(PointerDownEvent.GetPooled(new Vector2(500, 400)));
             grip.SendEvent(PointerMoveEvent.GetPooled(new Vector2(540, 400)));
             var other = new VisualElement();

@@ -381,9 +381,10 @@ namespace CyleRio.Overlord {
             if (!s_grip.RootElement.HasPointerCapture(evt.pointerId)) {
                 return;
             }
-            // Capture is released before the id is cleared, while the id still matches the event.
-            s_grip.RootElement.ReleasePointer(evt.pointerId);
+            // The drag ends before the capture is released, so the capture-out event that the
+            // release brings finds no drag and the end-of-drag steps run once.
             EndDrag();
+            s_grip.RootElement.ReleasePointer(evt.pointerId);
             evt.StopPropagation();
         }
 
