@@ -129,8 +129,8 @@ namespace TweaksPP {
                 int id = truck.Id.Value;
                 liveIds.Add(id);
 
-                if (s_inbound.TryGetValue(id, out InboundState sent)) {
-                    HandleInbound(truck, id, sent.Target.CenterTile.X, sent.Target.CenterTile.Y, sent.Target);
+                if (s_inbound.ContainsKey(id)) {
+                    HandleInbound(truck, id);
                     continue;
                 }
 
@@ -176,11 +176,14 @@ namespace TweaksPP {
         // Success: no longer navigating AND (navigation was seen earlier OR close to the shipyard) ->
         // unload whatever is loaded into the shipyard.
         // Failure: navigation failed, or tracking runs out via GIVEUP_SCANS.
-        private static void HandleInbound(Truck truck, int id, float cx, float cy, Shipyard shipyard) {
+        private static void HandleInbound(Truck truck, int id) {
             try {
                 // If this lookup or any later step throws, the outer catch drops the entry, so a
                 // failing truck is never retried forever.
                 InboundState state = s_inbound[id];
+                Shipyard shipyard = state.Target;
+                float cx = shipyard.CenterTile.X;
+                float cy = shipyard.CenterTile.Y;
 
                 bool navFailed = false;
                 try { navFailed = truck.NavigationFailed; } catch (Exception) { }
